@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Concurrent;
+using KeysightAndroid = Android;
+
+namespace Keysight.MobileX.AppLibrary
+{
+    public class AndroidDeviceDiscovery : DeviceDiscovery
+    {
+        public KeysightAndroid.App.Activity MainActivity { set { _mainActivity = value; } }
+        KeysightAndroid.App.Activity _mainActivity;
+
+        int isClosedIL = 1;
+        readonly object Lock = new object ();
+        readonly ConcurrentDictionary<string, KeysightAndroid.Bluetooth.BluetoothDevice> _btDevices = new ConcurrentDictionary<string, KeysightAndroid.Bluetooth.BluetoothDevice> ();
+
+        internal AndroidDeviceDiscovery ()
+        {
+            receiveBtEvents = new MyDiscoveryReceiver (this);
+        }
+
+        MyDiscoveryReceiver receiveBtEvents;
+
+        bool _scanInProgress;
+        Action _scanCompleteAction;
+
+        /// <summary>
+        /// The completion callback is taken and cleared under the lock, so it runs at most once per
+        /// scan, and it runs outside the lock.
+        /// </summary>
+        void ScanComplete ()
+        {
+            Action callback;
+            lock (Lock)
+            {
+                _scanInProgress = false;
+                callback = _scanCompleteAction;
+                _scanCompleteAction = null;
+            }
+            if (callback != null)
+            {
+                callback ();
+            }
+        }
+
+        /// <summary>
+        /// Only devices whose name contains "Agilent" or "Keysight" are reported; unnamed devices
+        /// are dropped after one retry.
+        /// </summary>
+        internal void FireNewDevice (KeysightAndroid.Bluetooth.BluetoothDevice btDev)
+        {
+            if (btDev == null)
+            {
+                return;
+            }
+            if (btDev.Name == null)
+            {
+                // Sometimes the Name is null on the first discovery of a device
+                // Wait a bit, then request the properties again
+                System.Threading.Thread.Sleep (100);
+            }
+            var name = btDev.Name;
+            if (name == null)
+            {
+                return;
+            }
+            if (name.Contains("Agilent") || name.Contains("Keysight"))
+            {
+                Device existingDev;
+                // The same Java device object already known means a repeat broadcast and is
+                // ignored; a different object at that address replaces the old one, which is
+                // closed first.
+                if (AllDevices.TryGetValue(btDev.Address, out existingDev))
+                {
+                    var existingAndroidDev = existingDev as AndroidDevice;
+                    if (existingAndroidDev != null)
+                    {
+                        if (existingAndroidDev.AnroidDev == btDev)
+                            return;
+                        existingDev.Close();
+                    }
+                }
+                Console.WriteLine("Device = " + name);
+                OnDevicesDiscovered(new AndroidDevice(btDev));
+            }
+        }
+
+        // This is for discovery of Bluetooth stuff
+        class MyDiscoveryReceiver : KeysightAndroid.Content.BroadcastReceiver
+        {
+            AndroidDeviceDiscovery parent;
+
+            public MyDiscoveryReceiver (AndroidDeviceDiscovery from)
+            {
+                parent = from;
+            }
+
+            public override void OnReceive (KeysightAndroid.Content.Context context, KeysightAndroid.Content.Intent intent)
+            {
+                // Broadcasts are ignored while isClosedIL is 1, which is its starting value.
+                if (parent.isClosedIL == 1 || intent == null)
+                {
+                    return;
+                }
+                string action = intent.Action;
+                if (action == null)
+                {
+                    return;
+                }
+                switch (action)
+                {
+                    case KeysightAndroid.Bluetooth.BluetoothDevice.ActionFound:
+                        {
+                            // Discovery has found a device. Get the BluetoothDevice
+                            // object and its info from the Intent.
+                            KeysightAndroid.Bluetooth.BluetoothDevice device = (KeysightAndroid.Bluetooth.BluetoothDevice)intent
+                                .GetParcelableExtra (KeysightAndroid.Bluetooth.BluetoothDevice.ExtraDevice);
+                            parent.FireNewDevice (device);
+                            break;
+                        }
+                    case KeysightAndroid.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished:
+                        {
+                            parent.ScanComplete ();
+                            break;
+                        }
+                }
+            }
+        }
+    }
+}
