@@ -8,10 +8,11 @@ namespace Keysight.CommunicationsFabric.Protocol {
   /// </summary>
     public enum ConnectionStatus {
         /// <summary>
-        /// The value 1 is unused. RemoteConnection reports Connecting, then Connected, Disconnected
-        /// and Closed.
+        /// RemoteConnection reports Connecting, then Connected, Disconnected and Closed. NotConnected
+        /// (1) is the state of a device that is not connected.
         /// </summary>
         Unknown = 0,
+        NotConnected = 1,
         Connecting = 2,
         Connected = 3,
         Disconnected = 4,
@@ -101,6 +102,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
         /// RemoteConnection raises this code for a hostport with no scheme prefix or with an
         /// unknown scheme.
         /// </summary>
-        InvalidConfiguration = 4010
+        InvalidConfiguration = 4010,
+        HostUnavailable = 4011
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using Keysight.CommunicationsFabric.Auth;
 
 namespace Keysight.CommunicationsFabric.Protocol
 {

@@ -1669,6 +1669,30 @@ namespace Keysight.CommunicationsFabric.Protocol
 				stream.WriteByte(value);
 			}
 
+			/// <summary>
+			/// Read count bytes into native memory, looping until all have arrived or the stream ends.
+			/// </summary>
+			public override unsafe int Read(byte* buffer, int count)
+			{
+				int total = 0;
+				while (total < count)
+				{
+					int n = stream.Read(new System.Span<byte>(buffer + total, count - total));
+					if (n == 0)
+						break;
+					total += n;
+				}
+				return total;
+			}
+
+			/// <summary>
+			/// Write count bytes from native memory to the output stream.
+			/// </summary>
+			public override unsafe void Write(byte* buffer, int count)
+			{
+				stream.Write(new System.ReadOnlySpan<byte>(buffer, count));
+			}
+
 			#region Native Methods
 
             private static class NativeMethods

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using Keysight.CommunicationsFabric.Logging;
 
 namespace Keysight.CommunicationsFabric.Protocol
 {

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
-using Keysight.CommunicationsFabric.Logging;
 
 namespace Keysight.CommunicationsFabric.Protocol
 {
@@ -886,7 +885,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     {
                         // A send failure is reported back to the caller only for service requests
                         // with a sender; other messages are dropped.
-                        if (thisMsg != null && thisMsg.MessageType == MessageType.Service && thisMsg.From != null)
+                        if (thisMsg != null && thisMsg.MessageType == MessageType.ClientServer && thisMsg.From != null)
                         {
                             MessageException mE = new MessageException(se.Message, MessageErrorCode.Disconnected);
                             RawMessage respMsg = RawMessage.CreateResponse(thisMsg.From, null, mE);
@@ -902,7 +901,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                                 this.log.Error("#### " + thisMsg.ToString());
                             this.LogMessage(LogLevel.Error, ex.Message + " -- \n" + ex.StackTrace);
                         }
-                        if (thisMsg != null && thisMsg.MessageType == MessageType.Service && thisMsg.From != null)
+                        if (thisMsg != null && thisMsg.MessageType == MessageType.ClientServer && thisMsg.From != null)
                         {
                             MessageException mE = new MessageException(ex.Message, MessageErrorCode.Disconnected);
                             RawMessage respMsg = RawMessage.CreateResponse(thisMsg.From, null, mE);

@@ -1,8 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Keysight.Diagnostics;
-using Keysight.CommunicationsFabric.Utilities;
 using Keysight.CommunicationsFabric.Protocol;
 #if LIBLOG
 using Log = Keysight.CommunicationsFabric.Utilities.Logger;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Keysight.Diagnostics;
-using Keysight.CommunicationsFabric.Utilities;
 using Keysight.CommunicationsFabric.Protocol;
 #if LIBLOG
 using Log = Keysight.CommunicationsFabric.Utilities.Logger;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using Keysight.Diagnostics;
-using Keysight.CommunicationsFabric.Utilities;
 #if LIBLOG
 using Log = Keysight.CommunicationsFabric.Utilities.Logger;
 #endif

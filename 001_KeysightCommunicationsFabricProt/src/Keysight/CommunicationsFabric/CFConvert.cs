@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Collections;
+using Keysight.CommunicationsFabric.Protocol;
 
 namespace Keysight.CommunicationsFabric
 {
