@@ -1,0 +1,4 @@
+CREATE TABLE settings (
+    groupName TEXT PRIMARY KEY NOT NULL,
+    value TEXT NOT NULL
+);

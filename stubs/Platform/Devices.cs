@@ -1,0 +1,72 @@
+// Stand-ins for the phone's devices behind Mono.Android: the Bluetooth radio (Android.Bluetooth) and
+// the SMS sender (Android.Telephony). A test or example sets their state; what is sent is recorded.
+using System;
+using System.Collections.Concurrent;
+
+namespace Android.Bluetooth
+{
+    public enum Bond
+    {
+        None = 10,
+        Bonding = 11,
+        Bonded = 12
+    }
+
+    public class BluetoothAdapter
+    {
+        public const string ActionRequestEnable = "android.bluetooth.adapter.action.REQUEST_ENABLE";
+        public const string ActionDiscoveryFinished = "android.bluetooth.adapter.action.DISCOVERY_FINISHED";
+
+        /// <summary>
+        /// The phone's radio; null when it has none.
+        /// </summary>
+        public static BluetoothAdapter DefaultAdapter { get; set; }
+
+        public bool IsEnabled { get; set; }
+    }
+
+    public class BluetoothDevice : Java.Lang.Object
+    {
+        public const string ActionFound = "android.bluetooth.device.action.FOUND";
+        public const string ExtraDevice = "android.bluetooth.device.extra.DEVICE";
+
+        public BluetoothDevice(string name, string address, Bond bondState)
+        {
+            Name = name;
+            Address = address;
+            BondState = bondState;
+        }
+
+        public string Name { get; set; }
+        public string Address { get; private set; }
+        public Bond BondState { get; set; }
+    }
+
+    public class BluetoothSocket
+    {
+        public bool IsConnected { get; private set; } = true;
+
+        public void Close()
+        {
+            IsConnected = false;
+        }
+    }
+}
+
+namespace Android.Telephony
+{
+    public class SmsManager
+    {
+        public static SmsManager Default { get; } = new SmsManager();
+
+        /// <summary>
+        /// Messages sent, oldest first: destination, service centre, text.
+        /// </summary>
+        public ConcurrentQueue<Tuple<string, string, string>> Sent { get; } = new ConcurrentQueue<Tuple<string, string, string>>();
+
+        public void SendTextMessage(string destinationAddress, string scAddress, string text, Android.App.PendingIntent sentIntent, Android.App.PendingIntent deliveryIntent)
+        {
+            Sent.Enqueue(Tuple.Create(destinationAddress, scAddress, text));
+        }
+    }
+}
