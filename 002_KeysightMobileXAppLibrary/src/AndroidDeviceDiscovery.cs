@@ -43,6 +43,26 @@ namespace Keysight.MobileX.AppLibrary
         }
 
         /// <summary>
+        /// Starts the radio's discovery: found devices come through DevicesDiscovered, and
+        /// onComplete runs when the radio reports the end of the scan. Needs MainActivity.
+        /// </summary>
+        public void StartScan (Action onComplete)
+        {
+            lock (Lock)
+            {
+                _scanCompleteAction = onComplete;
+                _scanInProgress = true;
+                if (isClosedIL == 1)
+                {
+                    isClosedIL = 0;
+                    _mainActivity.RegisterReceiver (receiveBtEvents, new KeysightAndroid.Content.IntentFilter (KeysightAndroid.Bluetooth.BluetoothDevice.ActionFound));
+                    _mainActivity.RegisterReceiver (receiveBtEvents, new KeysightAndroid.Content.IntentFilter (KeysightAndroid.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
+                }
+            }
+            KeysightAndroid.Bluetooth.BluetoothAdapter.DefaultAdapter.StartDiscovery ();
+        }
+
+        /// <summary>
         /// Only devices whose name contains "Agilent" or "Keysight" are reported; unnamed devices
         /// are dropped after one retry.
         /// </summary>

@@ -55,7 +55,7 @@ namespace Keysight.MobileX.AppLibrary
 			}
 		}
 
-		event EventHandler<ConnectionStatusEventArgs> ConnectionStatusChanged;
+		public event EventHandler<ConnectionStatusEventArgs> ConnectionStatusChanged;
 
 		/// <summary>
 		/// Handlers run on a shared worker, so they run off the caller's thread in the order
@@ -92,7 +92,7 @@ namespace Keysight.MobileX.AppLibrary
         {
             get { return _AllDevices; }
         }
-        event EventHandler<DiscoveredDevicesEventArgs> DevicesDiscovered;
+        public event EventHandler<DiscoveredDevicesEventArgs> DevicesDiscovered;
 
 		/// <summary>
 		/// A new object at a known address closes and replaces the old one; the same object again

@@ -1,5 +1,6 @@
 // Stand-in for the phone platform's Android.Content and Android.Preferences types (Mono.Android),
-// a host that these machines lack. Broadcasts are delivered by calling a receiver's OnReceive.
+// a host that these machines lack. A broadcast reaches, at once, every receiver registered for its action.
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -8,6 +9,39 @@ namespace Android.Content
 {
     public class Context
     {
+        static readonly List<Tuple<Context, BroadcastReceiver, IntentFilter>> _receivers = new List<Tuple<Context, BroadcastReceiver, IntentFilter>>();
+
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            lock (_receivers)
+            {
+                _receivers.Add(Tuple.Create(this, receiver, filter));
+            }
+            return null;
+        }
+
+        internal static void Broadcast(Intent intent)
+        {
+            List<Tuple<Context, BroadcastReceiver, IntentFilter>> matching;
+            lock (_receivers)
+            {
+                matching = _receivers.FindAll(r => r.Item3.Action == intent.Action);
+            }
+            foreach (var r in matching)
+            {
+                r.Item2.OnReceive(r.Item1, intent);
+            }
+        }
+    }
+
+    public class IntentFilter
+    {
+        public IntentFilter(string action)
+        {
+            Action = action;
+        }
+
+        internal string Action { get; private set; }
     }
 
     public class Intent

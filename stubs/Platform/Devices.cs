@@ -2,6 +2,8 @@
 // the SMS sender (Android.Telephony). A test or example sets their state; what is sent is recorded.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Android.Content;
 
 namespace Android.Bluetooth
 {
@@ -23,6 +25,28 @@ namespace Android.Bluetooth
         public static BluetoothAdapter DefaultAdapter { get; set; }
 
         public bool IsEnabled { get; set; }
+
+        /// <summary>
+        /// The devices a scan finds.
+        /// </summary>
+        public List<BluetoothDevice> DevicesInRange { get; } = new List<BluetoothDevice>();
+
+        /// <summary>
+        /// Broadcasts each device in range as found, then the end of the scan.
+        /// </summary>
+        public bool StartDiscovery()
+        {
+            if (!IsEnabled)
+            {
+                return false;
+            }
+            foreach (var device in DevicesInRange.ToArray())
+            {
+                Context.Broadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, device));
+            }
+            Context.Broadcast(new Intent(ActionDiscoveryFinished));
+            return true;
+        }
     }
 
     public class BluetoothDevice : Java.Lang.Object
