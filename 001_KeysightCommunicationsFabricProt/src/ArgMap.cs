@@ -614,7 +614,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		/// <param name="key">key to look up</param>
 		/// <param name="defaultValue">value to return if nothing found for path key</param>
 		/// <returns>value associated with path name, or defaultValue</returns>
-        public object GetValue(string key, object defaultValue) {
+        public object GetValue(string key, object defaultValue = null) {
 			object valueMap = this[key];
 			// A map stored under the key is unwrapped to its "value" entry. Every typed getter
 			// below goes through this, so a map of the form {"value": 5} reads as 5.
