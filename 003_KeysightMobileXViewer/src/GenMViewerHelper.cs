@@ -92,8 +92,8 @@ namespace Keysight.MobileX.Viewer
         private long lastMAppStartByPubTime = 0;
         private long lastBrowserUrlPubTime = 0;
         /// <summary>
-        /// Counts developer-mode toggle requests. It reaches 10 on the tenth request, stays at 10
-        /// while enabled, and is reset to 0 when disabling.
+        /// Counts developer-mode toggle requests. It reaches 10 on the tenth request and is reset
+        /// to 0 when enabling or disabling.
         /// </summary>
         private int DeveloperModeCount { get; set; }
 
@@ -261,7 +261,7 @@ namespace Keysight.MobileX.Viewer
             {
                 DeveloperModeCount++;
                 // The count is 1 only on the first tap after enabling or after a restart, since
-                // enabling pins the count at 10. A single tap therefore turns the mode off.
+                // enabling resets the count. A single tap therefore turns the mode off.
                 if (OS.Instance.IsDeveloperMode && DeveloperModeCount == 1)
                 {
                     DeveloperModeCount = 0;
@@ -271,7 +271,7 @@ namespace Keysight.MobileX.Viewer
                 if (DeveloperModeCount > 9)
                 {
                     OS.Instance.IsDeveloperMode = true;
-                    DeveloperModeCount = 10;
+                    DeveloperModeCount = 0;
                 }
 
                 // Persist and republish only on a real change. Otherwise every tap would rewrite
