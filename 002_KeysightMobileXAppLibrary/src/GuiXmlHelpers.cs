@@ -27,7 +27,7 @@ namespace Keysight.MobileX.AppLibrary
         /// <returns>The parsed xml files.</returns>
         /// <param name="xmlFiles">Xml files.</param>
         /// <param name="isSuppressXmlException">If set to <c>true</c> is suppress xml exception. If false,
-        /// throws the exception, otherwise just documents parse error as a string keyed parseXml</param>
+        /// throws the exception, otherwise just documents parse error as a string keyed parseError</param>
         public static ArgMap CreateParsedXmlFiles(ArgMap xmlFiles, bool isSuppressXmlException = false)
         {
             var parsedXmlFiles = new ArgMap();
@@ -57,7 +57,7 @@ namespace Keysight.MobileX.AppLibrary
                             {
                                 if (isSuppressXmlException)
                                 {
-                                    parsedXmlFiles[fileName] = new ArgMap().Put("parseError", e.Message);
+                                    parsedXmlFiles[fileName] = new ArgMap { { "parseError", e.Message } };
                                 }
                                 else
                                 {
