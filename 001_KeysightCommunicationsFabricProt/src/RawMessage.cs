@@ -223,7 +223,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (Error != null)
             {
                 retMap["error"] = Error.Message;
-                retMap["errorCode"] = Error.MessageErrorCode;
+                retMap["errorCode"] = (int)Error.MessageErrorCode;
             }
 
             if (this.tsList != null)
@@ -264,7 +264,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (Error != null)
             {
                 retMap["error"] = Error.Message;
-                retMap["errorCode"] = Error.MessageErrorCode;
+                retMap["errorCode"] = (int)Error.MessageErrorCode;
             }
 
             if (this.tsList != null)

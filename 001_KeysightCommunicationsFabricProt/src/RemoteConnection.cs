@@ -421,7 +421,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
         public void OnDisconnected (DisconnectError errorCode, string errorMessage) {
             lock (statusLock) {
 
-                if (lastStatus >= MessageHandler.StatusEnum.Disconnected) {
+                if (lastStatus > MessageHandler.StatusEnum.Disconnected) {
                     // Once disconnected (or later, like closed) we don't animate this class back to disconnected;
                     return;
                 }
