@@ -345,8 +345,11 @@ namespace Keysight.CommunicationsFabric.Node
             Sync();
             if (add.Contains(agentTopic)) {
                 var all = new ArgMap();
-                foreach (string host in directory.Keys)
-                    all[host] = HostUpdate(host);
+                foreach (var kv in directory) {
+                    ArgMap upd = Wrap("add", new ArgMap((ArgMap)kv.Value));
+                    upd["remove"] = new ArgMap();
+                    all[kv.Key] = upd;
+                }
                 link.Send(Message(agentTopic, Wrap("hostIdMap", all)));
             }
         }
@@ -395,49 +398,59 @@ namespace Keysight.CommunicationsFabric.Node
         }
 
         /// <summary>
-        /// Register from a client's DirectoryAgent: stores its services per host, then publishes the hosts'
-        /// new state on the agent topic.
+        /// Register from a client's DirectoryAgent: stores its services per host, then publishes the
+        /// changes on the agent topic. Updates are incremental (add/remove): the client clears the
+        /// "remove" map of a replaceAll update in place, which its read-only payload refuses.
         /// </summary>
         static void Register(Link link, ArgMap value)
         {
             ArgMap hostIdMap = value.GetArgMap("hostIdMap") ?? new ArgMap();
-            var changed = new HashSet<string>(hostIdMap.Keys);
+            var changes = new ArgMap();
             string from = value.GetString("from");
-            if (value.GetBool("initial") && from != null) {
-                directory.Remove(from);
-                changed.Add(from);
-            }
+            bool initial = value.GetBool("initial");
+            if (initial && from != null && !hostIdMap.ContainsKey(from))
+                changes[from] = SetHost(from, new ArgMap());
             foreach (string host in hostIdMap.Keys) {
                 ArgMap upd = hostIdMap.GetArgMap(host) ?? new ArgMap();
-                ArgMap cur;
-                if (!directory.TryGetValue(host, out cur) || upd.GetBool("replaceAll"))
-                    directory[host] = cur = new ArgMap();
+                ArgMap state;
+                if (initial || upd.GetBool("replaceAll") || !directory.TryGetValue(host, out state))
+                    state = new ArgMap();
+                else
+                    state = new ArgMap(state);
                 foreach (string svc in (upd.GetArgMap("remove") ?? new ArgMap()).Keys)
-                    cur.Remove(svc);
+                    state.Remove(svc);
                 foreach (var kv in upd.GetArgMap("add") ?? new ArgMap())
-                    cur[kv.Key] = kv.Value;
+                    state[kv.Key] = kv.Value;
+                changes[host] = SetHost(host, state);
                 link.DirHosts.Add(host);
             }
-            PublishDirectory(changed);
+            PublishDirectory(changes);
         }
 
-        static ArgMap HostUpdate(string host)
+        /// <summary>
+        /// Makes state the host's services and returns the update that tells a client so.
+        /// </summary>
+        static ArgMap SetHost(string host, ArgMap state)
         {
-            ArgMap cur;
-            ArgMap upd = Wrap("replaceAll", true);
-            upd["add"] = directory.TryGetValue(host, out cur) ? new ArgMap(cur) : new ArgMap();
-            upd["remove"] = new ArgMap();
+            ArgMap cur, removed = new ArgMap();
+            if (directory.TryGetValue(host, out cur))
+                foreach (var kv in cur)
+                    if (!state.ContainsKey(kv.Key))
+                        removed[kv.Key] = kv.Value;
+            if (state.Count > 0)
+                directory[host] = state;
+            else
+                directory.Remove(host);
+            ArgMap upd = Wrap("add", new ArgMap(state));
+            upd["remove"] = removed;
             return upd;
         }
 
-        static void PublishDirectory(IEnumerable<string> hosts)
+        static void PublishDirectory(ArgMap changes)
         {
-            var map = new ArgMap();
-            foreach (string host in hosts)
-                map[host] = HostUpdate(host);
-            if (map.Count == 0)
+            if (changes.Count == 0)
                 return;
-            ArgMap pub = Message(agentTopic, Wrap("hostIdMap", map));
+            ArgMap pub = Message(agentTopic, Wrap("hostIdMap", changes));
             foreach (Link l in links)
                 if (l.Connected && l.Subs.Contains(agentTopic))
                     l.Send(pub);
@@ -453,10 +466,11 @@ namespace Keysight.CommunicationsFabric.Node
                 return;
             Console.WriteLine("disconnected " + link.Id);
             Sync();
-            var gone = link.DirHosts.Where(h => !links.Any(l => l.Connected && l.Id == h)).ToList();
-            foreach (string host in gone)
-                directory.Remove(host);
-            PublishDirectory(gone);
+            var changes = new ArgMap();
+            foreach (string host in link.DirHosts)
+                if (!links.Any(l => l.Connected && l.Id == host))
+                    changes[host] = SetHost(host, new ArgMap());
+            PublishDirectory(changes);
         }
     }
 }
