@@ -46,14 +46,24 @@ namespace Android.Content
 
     public class Intent
     {
-        readonly Dictionary<string, Java.Lang.Object> _extras = new Dictionary<string, Java.Lang.Object>();
+        public const string ActionView = "android.intent.action.VIEW";
+
+        readonly Dictionary<string, object> _extras = new Dictionary<string, object>();
 
         public Intent(string action)
         {
             Action = action;
         }
 
+        public Intent(string action, Android.Net.Uri uri)
+        {
+            Action = action;
+            Data = uri;
+        }
+
         public string Action { get; private set; }
+
+        public Android.Net.Uri Data { get; private set; }
 
         public Intent PutExtra(string name, Java.Lang.Object value)
         {
@@ -61,10 +71,22 @@ namespace Android.Content
             return this;
         }
 
+        public Intent PutExtra(string name, string value)
+        {
+            _extras[name] = value;
+            return this;
+        }
+
         public Java.Lang.Object GetParcelableExtra(string name)
         {
-            Java.Lang.Object value;
-            return _extras.TryGetValue(name, out value) ? value : null;
+            object value;
+            return _extras.TryGetValue(name, out value) ? value as Java.Lang.Object : null;
+        }
+
+        public string GetStringExtra(string name)
+        {
+            object value;
+            return _extras.TryGetValue(name, out value) ? value as string : null;
         }
     }
 
