@@ -22,6 +22,8 @@ namespace PhoneViewer
 
         public static int Main(string[] args)
         {
+            // The platform gives the app its own folder, where AndroidOS keeps the settings.
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
             PhoneView activity = null;
             platform.RunOnMainSync(() =>
             {
