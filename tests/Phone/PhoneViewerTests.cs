@@ -57,6 +57,8 @@ namespace Tests.Phone
             public bool Exited(out int code)
             {
                 bool exited = process.WaitForExit(15000);
+                if (exited)
+                    process.WaitForExit();   // the output read to its end
                 code = exited ? process.ExitCode : -1;
                 return exited;
             }
