@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Tests.AppLibrary
 {
-    // Tests that set OS.Instance share this collection so they do not run at the same time.
-    [Collection("OS.Instance")]
+    // Sets OS.Instance, so it runs apart from the other tests of the platform.
+    [Collection("Platform")]
     public class GuiXmlHelpersTests
     {
         const string ResDir = "Tests.AppLibrary.GuiRes/res";
