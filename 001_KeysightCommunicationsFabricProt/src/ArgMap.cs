@@ -937,7 +937,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 					// recursion depth again for the next key.
 					keyPathList.Add(key);
 					if (newValue is IDictionary) {
-						if (thisValue != null) {
+						if (thisValue is IDictionary) {
 							// An existing plain IDictionary is first turned into a shallow ArgMap
 							// so it can be merged recursively.
 							if (thisValue is IDictionary && !(thisValue is ArgMap)) {

@@ -66,13 +66,14 @@ namespace Tests.Fabric
             Assert.Same(arr, deep["arr"]);
             Assert.Same(src["m"], shallow["m"]);
 
-            var target = new ArgMap { { "m", new ArgMap { { "old", 1 } } }, { "l", new ArgList { 9, 9, 9 } }, { "x", 1 } };
-            target.DeepAdd(new Dictionary<string, object> { { "m", src["m"] }, { "l", src["l"] }, { "x", null } });
+            var target = new ArgMap { { "m", new ArgMap { { "old", 1 } } }, { "l", new ArgList { 9, 9, 9 } }, { "x", 1 }, { "n", 1 } };
+            target.DeepAdd(new Dictionary<string, object> { { "m", src["m"] }, { "l", src["l"] }, { "x", null }, { "n", src["m"] } });
             Assert.Equal(1, target.GetInt("m|old"));
             Assert.Equal(1, target.GetInt("m|k"));
             Assert.NotSame(src["m"], target["m"]);
             Assert.Single(target.GetArgList("l"));
             Assert.False(target.ContainsKey("x"));
+            Assert.Equal(1, target.GetInt("n|k"));   // a map replaces a value that is not a map
         }
 
         [Fact]
