@@ -46,20 +46,26 @@ namespace Tests.Fabric
             cm.RemoveSubscriber("pub/t2", a);
             cm.Publish("/pub/t2", new ArgMap { { "n", 2 } });
             cm.RemoveSubscriber("/p/pub/t2", b);
-            cm.Publish("pub/t2", new ArgMap { { "n", 3 } });
+            var last = new ArgMap { { "n", 3 } };
+            cm.Publish("pub/t2", last);
             Assert.Equal(new[] { "a:pub/t2=1True", "b:1", "b:2" }, got);
+            last["n"] = 4;   // read-only only while handlers run
         }
 
         [Fact]
         public void CallDeliversResultToSuccessCallbackAndOnlyOneAnswer()
         {
             Exception second = null;
+            int calls = 0;
             ServiceNoWaitCallback svc = p => {
+                calls++;
                 p.ResponseCallback(new ArgMap { { "op", p.OperationId }, { "svc", p.ServiceName } });
                 try { p.ResponseCallback(new ArgMap()); } catch (Exception e) { second = e; }
             };
             cm.AddService("namer", svc, null);
             try {
+                cm.Call("", "namer", "fire", null);   // no callbacks: the answer is dropped
+                Assert.Equal(1, calls);
                 ArgMap res = null;
                 string err = null;
                 var done = new ManualResetEventSlim();
@@ -69,6 +75,8 @@ namespace Tests.Fabric
                 Assert.Equal("who", res.GetString("op"));
                 Assert.Equal("namer", res.GetString("svc"));
                 Assert.IsType<InvalidOperationException>(second);
+                foreach (string node in new[] { cm.LocalNodeId, "<service>" })
+                    Assert.Equal("namer", cm.CallWait(node, "namer", "who", null, 5000).GetString("svc"));
             } finally {
                 cm.RemoveService("namer", svc);
             }
