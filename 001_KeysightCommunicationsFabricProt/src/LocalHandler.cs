@@ -875,7 +875,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 
 			if (disposing) {
 				// Dispose of managed resources.
-				cm.RemoveService("echo", new ServiceNoWaitCallback(EchoCb));
+				cm.RemoveService("<echo>", new ServiceNoWaitCallback(EchoCb));
 				cm.RemoveService("<debug>", new ServiceNoWaitCallback(DebugService));
 
 				((ICommMgrInternal)cm).RemoveHostHandler("", cm.LocalNodeId, DeliverMessage);
