@@ -37,7 +37,7 @@ namespace Tests.AppLibrary
         {
             var plugin = new CountingPlugin("adaptiveStart");
             MPlugin.IMPluginSchedulerInternal s = new AdaptiveScheduler();
-            s.Initialize(plugin, new System.Collections.Hashtable { { "minLoop", 20 } });
+            s.Initialize(plugin, null);
             s.Start();
             var e = Assert.Throws<Exception>(() => s.Start());
             Assert.Contains("Already running", e.Message);
