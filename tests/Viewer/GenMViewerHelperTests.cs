@@ -89,6 +89,7 @@ namespace Tests.Viewer
                 Assert.Equal("", kit.View.BackLabel);
 
                 Assert.False(kit.Helper.OnBackPressed());
+                Thread.Sleep(200);
 
                 // The plugin holds its answer, so the push stays queued while back is pressed.
                 kit.Gate.Reset();
