@@ -16,8 +16,6 @@ namespace Keysight.CommunicationsFabric.Protocol
     /// </summary>
     public static class CommunicationUtilities
     {
-        private static readonly Stopwatch clock = Stopwatch.StartNew();
-
         /// <summary>
         /// Counts the messages that pass a handler, by message type.
         /// </summary>
@@ -39,16 +37,16 @@ namespace Keysight.CommunicationsFabric.Protocol
             }
         }
 
-        /// <summary>Milliseconds on a monotonic clock, for relative times only.</summary>
+        /// <summary>Milliseconds on the system's monotonic clock, for relative times only.</summary>
         public static long GetRelativeTimeMilliseconds()
         {
-            return clock.ElapsedMilliseconds;
+            return GetRelativeTimeTicks() / TimeSpan.TicksPerMillisecond;
         }
 
-        /// <summary>100-ns ticks on a monotonic clock, for relative times only.</summary>
+        /// <summary>100-ns ticks on the system's monotonic clock, for relative times only.</summary>
         public static long GetRelativeTimeTicks()
         {
-            return clock.Elapsed.Ticks;
+            return (long)(Stopwatch.GetTimestamp() * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency));
         }
 
         public static bool WaitOne(WaitHandle handle, long timeoutMs)

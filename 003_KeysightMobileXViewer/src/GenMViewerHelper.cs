@@ -704,7 +704,7 @@ namespace Keysight.MobileX.Viewer
         private void SystemAttrsChanged(object mAppObj, SystemAttributesChangedEventArgs scea)
         {
             var attrs = scea.Attributes;
-            if (attrs.ContainsKey("title") || attrs.ContainsKey("backLabel") || attrs.ContainsKey("orientation"))
+            if (attrs.ContainsKey("title") || attrs.ContainsKey("backLabel") || attrs.ContainsKey("screenOrientation"))
             {
                 // A null info map skips name derivation. Only changes to title, back label or
                 // orientation queue a UI update.

@@ -142,11 +142,8 @@ namespace Tests.Viewer
                 View.WaitShown(1);
         }
 
-        // The helper drops a publish within a second of the last one, counted from the clock's start.
         public static void Publish(string topic, object value)
         {
-            while (CommunicationUtilities.GetRelativeTimeMilliseconds() < 1100)
-                Thread.Sleep(50);
             cm.PublishLocal(topic, new ArgMap { { "value", new ArgMap { { "value", value } } } });
         }
 
