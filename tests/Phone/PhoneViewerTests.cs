@@ -95,8 +95,6 @@ namespace Tests.Phone
                 Program viewer = start("PhoneViewer.dll", new[] { url });
 
                 Assert.Equal("shows Home //<service>/i/Home", viewer.WaitFor("shows "));
-                // The viewer takes no tap within a second of its start.
-                Thread.Sleep(1000);
                 viewer.Type("open " + memory);
                 viewer.WaitFor("shows ", 2);
                 var lines = viewer.Lines;
