@@ -293,14 +293,14 @@ namespace Keysight.CommunicationsFabric.Node
         static void Reply(ArgMap call, ArgMap value, string error, MessageErrorCode code)
         {
             string from = call.GetString("From");
-            if (from == null || !from.StartsWith("//", StringComparison.Ordinal))
+            int slash = from == null || !from.StartsWith("//", StringComparison.Ordinal) ? -1 : from.IndexOf('/', 2);
+            if (slash < 0)
                 return;
             ArgMap reply = Message(from, value ?? new ArgMap());
             if (error != null) {
                 reply["error"] = error;
                 reply["errorCode"] = (int)code;
             }
-            int slash = from.IndexOf('/', 2);
             Route(reply, from.Substring(2, slash - 2), from.Substring(slash));
         }
 
