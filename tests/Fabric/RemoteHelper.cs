@@ -11,21 +11,29 @@ using Keysight.CommunicationsFabric.Protocol;
 namespace Tests.Fabric
 {
     /// <summary>
-    /// A program built beside the tests (the stand-in node or the fabric example), run with dotnet,
-    /// its output lines kept for waiting on.
+    /// A program built beside the tests (the stand-in node or an example), run with dotnet, its
+    /// output lines kept for waiting on. With a home folder it runs there, with HOME set to it.
     /// </summary>
     sealed class Proc : IDisposable
     {
         readonly Process process;
         readonly List<string> lines = new List<string>();
 
-        public Proc(string dll, params string[] args)
+        public Proc(string dll, params string[] args) : this(null, dll, args)
+        {
+        }
+
+        public Proc(string home, string dll, string[] args)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (string a in args)
                 psi.ArgumentList.Add(a);
             psi.Environment["OPENSSL_CONF"] = RemoteRun.OpenSslConf;
+            if (home != null) {
+                psi.Environment["HOME"] = home;
+                psi.WorkingDirectory = home;
+            }
             process = new Process { StartInfo = psi };
             process.OutputDataReceived += (s, e) => {
                 lock (lines) {
@@ -38,13 +46,15 @@ namespace Tests.Fabric
             process.BeginOutputReadLine();
         }
 
-        /// <summary>The first output line starting with prefix, waiting up to 15 s for it.</summary>
-        public string WaitFor(string prefix)
+        public List<string> Lines { get { lock (lines) return lines.ToList(); } }
+
+        /// <summary>The count-th output line starting with prefix, waiting up to 15 s for it.</summary>
+        public string WaitFor(string prefix, int count = 1)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(15);
             lock (lines) {
                 while (true) {
-                    string line = lines.FirstOrDefault(l => l.StartsWith(prefix, StringComparison.Ordinal));
+                    string line = lines.Where(l => l.StartsWith(prefix, StringComparison.Ordinal)).Skip(count - 1).FirstOrDefault();
                     if (line != null)
                         return line;
                     TimeSpan left = end - DateTime.UtcNow;
@@ -53,6 +63,21 @@ namespace Tests.Fabric
                     Monitor.Wait(lines, left);
                 }
             }
+        }
+
+        public void Type(string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits up to 15 s for the program to end, with all its output read, and gives its exit code.</summary>
+        public int? Exited()
+        {
+            if (!process.WaitForExit(15000))
+                return null;
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
         public void Dispose()
