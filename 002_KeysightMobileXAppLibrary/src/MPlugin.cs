@@ -104,9 +104,12 @@ namespace Keysight.MobileX.AppLibrary
 
         public string Name { get; private set; }
 
+        /// <summary>
+        /// Where the started plugin is reached: "//nodeId/i/name".
+        /// </summary>
         public string ServicePath
         {
-            get { return "//" + cm.LocalNodeId + "/i/" + Name; }
+            get { return service.ServicePath; }
         }
 
         private readonly ArgMap startParameters;
