@@ -239,16 +239,14 @@ namespace Keysight.CommunicationsFabric.Node
 
         static void Handle(Link link, ArgMap m)
         {
-            string dest = m.GetString("Dest") ?? string.Empty;
-            ArgMap value = m.GetArgMap("Value") ?? new ArgMap();
-            string host = string.Empty;
-            if (dest.StartsWith("//", StringComparison.Ordinal)) {
-                int slash = dest.IndexOf('/', 2);
-                host = slash < 0 ? dest.Substring(2) : dest.Substring(2, slash - 2);
-                dest = slash < 0 ? string.Empty : dest.Substring(slash);
+            Destination d;
+            try {
+                d = new Destination(m.GetString("Dest"), nodeId);
+            } catch (ArgumentException) {
+                return;   // no destination the fabric can parse
             }
-            if (host == nodeId)
-                host = string.Empty;
+            ArgMap value = m.GetArgMap("Value") ?? new ArgMap();
+            string host = d.DestinationNode, dest = d.FullPath;
 
             if (dest == "/m/connect" && host.Length == 0) {
                 Connect(link, value);
@@ -263,7 +261,7 @@ namespace Keysight.CommunicationsFabric.Node
                     if (l != link && l.Connected && l.Subs.Contains(dest))
                         l.Send(m);
             } else if (dest.StartsWith("/i/", StringComparison.Ordinal)) {
-                Service(link, m, dest.Substring(3).Split('/')[0], value);
+                Service(link, m, d.ServiceName, value);
             }
         }
 
@@ -293,15 +291,15 @@ namespace Keysight.CommunicationsFabric.Node
         static void Reply(ArgMap call, ArgMap value, string error, MessageErrorCode code)
         {
             string from = call.GetString("From");
-            int slash = from == null || !from.StartsWith("//", StringComparison.Ordinal) ? -1 : from.IndexOf('/', 2);
-            if (slash < 0)
+            if (from == null || !from.StartsWith("//", StringComparison.Ordinal))
                 return;
+            var d = new Destination(from);
             ArgMap reply = Message(from, value ?? new ArgMap());
             if (error != null) {
                 reply["error"] = error;
                 reply["errorCode"] = (int)code;
             }
-            Route(reply, from.Substring(2, slash - 2), from.Substring(slash));
+            Route(reply, d.DestinationNode, d.FullPath);
         }
 
         /// <summary>
