@@ -138,13 +138,13 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         /// <summary>
         /// Normalizes a topic the way topic handlers are keyed: "temp" becomes "/p/temp", "/x/y"
-        /// becomes "/p/x/y", and names under "/m" or "/p" stay as they are.
+        /// becomes "/p/x/y", and names under "/m/" or "/p/" stay as they are.
         /// </summary>
         public static string FixTopic(string topic)
         {
             if (topic[0] != '/')
                 topic = "/p/" + topic;
-            if ("mp".IndexOf(topic[1]) < 0)
+            if (!topic.StartsWith("/p/") && !topic.StartsWith("/m/"))
                 topic = "/p" + topic;
             return topic;
         }

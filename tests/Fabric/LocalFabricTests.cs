@@ -19,7 +19,10 @@ namespace Tests.Fabric
             cm.PublishLocal("local/t1", new ArgMap { { "n", 1 } });
             cm.RemoveLocalSubscriber("local/t1", cb);
             cm.PublishLocal("local/t1", new ArgMap { { "n", 2 } });
-            Assert.Equal(new[] { "local/t1=1" }, got);
+            cm.AddLocalSubscriber("probe/x", cb);
+            cm.PublishLocal("/probe/x", new ArgMap { { "n", 3 } });
+            cm.RemoveLocalSubscriber("probe/x", cb);
+            Assert.Equal(new[] { "local/t1=1", "probe/x=3" }, got);
         }
 
         [Fact]
