@@ -39,7 +39,12 @@ namespace Keysight.CommunicationsFabric.Examples
             Console.WriteLine("node " + cm.LocalNodeId);
             RemoteConnection.OnConnectionStatusChanged += (s, e) =>
                 Console.WriteLine("status " + e.Status + (e.ErrorCode != DisconnectError.None ? " " + e.ErrorCode : ""));
-            RemoteConnection.EstablishAndWait(15000, node, cm, options);
+            try {
+                RemoteConnection.EstablishAndWait(15000, node, cm, options);
+            } catch (TimeoutException e) {
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
 
             switch (command) {
             case "subscribe":
@@ -70,14 +75,18 @@ namespace Keysight.CommunicationsFabric.Examples
                 service.Start();
                 break;
             case "call":
+                int exitCode = 1;
                 try {
                     ArgMap answer = cm.CallWait(args[i + 1], args[i + 2], args[i + 3], (ArgMap)Json.DecodeToMap(args[i + 4]), 30000);
                     Console.WriteLine("answer " + Json.Encode(answer));
+                    exitCode = 0;
                 } catch (MessageException ex) {
                     Console.WriteLine("error " + ex.MessageErrorCode + " " + ex.Message);
+                } catch (Exception ex) {
+                    Console.WriteLine("error " + ex.GetType().Name + " " + ex.Message);
                 }
                 RemoteConnection.Close();
-                return 0;
+                return exitCode;
             }
             Console.WriteLine("running; press Enter to stop");
             Console.ReadLine();
