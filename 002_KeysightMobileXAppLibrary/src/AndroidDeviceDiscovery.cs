@@ -44,7 +44,8 @@ namespace Keysight.MobileX.AppLibrary
 
         /// <summary>
         /// Starts the radio's discovery: found devices come through DevicesDiscovered, and
-        /// onComplete runs when the radio reports the end of the scan. Needs MainActivity.
+        /// onComplete runs when the radio reports the end of the scan, or at once when the radio
+        /// can't start one. Needs MainActivity.
         /// </summary>
         public void StartScan (Action onComplete)
         {
@@ -59,7 +60,10 @@ namespace Keysight.MobileX.AppLibrary
                     _mainActivity.RegisterReceiver (receiveBtEvents, new KeysightAndroid.Content.IntentFilter (KeysightAndroid.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
                 }
             }
-            KeysightAndroid.Bluetooth.BluetoothAdapter.DefaultAdapter.StartDiscovery ();
+            if (!KeysightAndroid.Bluetooth.BluetoothAdapter.DefaultAdapter.StartDiscovery ())
+            {
+                ScanComplete ();
+            }
         }
 
         /// <summary>
