@@ -1,6 +1,6 @@
 // Stand-in for the fabric node: the server that the part 001 client (RemoteConnection) links to, routing
 // between its clients, and for the kf.json server of the client's mlink: flow. Written from what the
-// client requires (../shared/PROTOCOL.md); it frames with the project's own LxiBinaryObjectCoder.
+// client requires; it frames with the project's own LxiBinaryObjectCoder.
 using System;
 using System.Collections.Generic;
 using System.IO;
