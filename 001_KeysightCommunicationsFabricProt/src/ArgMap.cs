@@ -950,8 +950,8 @@ namespace Keysight.CommunicationsFabric.Protocol
 							if (!(newValue is ArgMap)) {
 								newValue = new ArgMap((IDictionary) newValue);
 							}
-							// No existing value means the new map is deep-cloned whole. Merging
-							// happens only when both sides hold maps.
+							// No existing value, or one that is not a map, means the new map is
+							// deep-cloned whole. Merging happens only when both sides hold maps.
 							this[key] = ((ArgMap)newValue).DeepClone(keyPathList, copyArray);
 						}
 					} else if (newValue is IList) {

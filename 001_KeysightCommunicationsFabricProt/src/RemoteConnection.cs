@@ -422,7 +422,8 @@ namespace Keysight.CommunicationsFabric.Protocol {
             lock (statusLock) {
 
                 if (lastStatus > MessageHandler.StatusEnum.Disconnected) {
-                    // Once disconnected (or later, like closed) we don't animate this class back to disconnected;
+                    // Once closed (or failed) we don't animate this class back to disconnected;
+                    // a disconnected one can still go on to closed.
                     return;
                 }
 
