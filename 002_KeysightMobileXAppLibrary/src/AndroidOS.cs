@@ -6,6 +6,7 @@ using KeysightAndroid = Android;
 using Android.App;
 using Android.Content;
 using Keysight.CommunicationsFabric.Protocol;
+using Keysight.MobileX.AppLibrary.OpenSource;
 using Mono.Data.Sqlite;
 
 namespace Keysight.MobileX.AppLibrary
