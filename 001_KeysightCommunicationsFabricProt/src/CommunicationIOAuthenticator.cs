@@ -107,7 +107,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			{
 				string authType = receive.GetString("Value|authType", "n");
 				string sa = _ioParameters.GetString("allowedAuthType", "ns");
-				if (sa.IndexOf(authType, StringComparison.OrdinalIgnoreCase) < 0)
+				if (authType.Length != 1 || authType == "@" || sa.IndexOf(authType, StringComparison.Ordinal) < 0)
 				{
 					ArgMap connInfo = receive.GetArgMap("connectionInfo");
 					bool isLocal = (connInfo != null) ? connInfo.GetBool("isLocal", false) : false;

@@ -44,6 +44,32 @@ namespace Tests.Fabric
             }
         }
 
+        /// <summary>The lower link and the upper notifier of a server-side authenticator, in one.</summary>
+        sealed class AuthEnds : ICommunicationIO, ICommunicationNotifier
+        {
+            public bool Closed, Established;
+            public void Init(ArgMap ioParameters, ICommunicationNotifier notifier) { }
+            public void SendMessage(ArgMap message) { }
+            public void Close() { Closed = true; }
+            public void OnConnectionEstablished(ICommunicationIO io, ArgMap connectionParameters) { Established = true; }
+            public void OnConnectionDisconnect(DisconnectError errCode, string reason) { }
+            public void OnMessageReceived(ArgMap message) { }
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("S")]
+        [InlineData("n")]
+        public void ServerThatAllowsOnlyScramRefusesOtherAuthTypes(string authType)
+        {
+            var ends = new AuthEnds();
+            ICommunicationIO server = new CommunicationIOAuthenticator(false, ends);
+            server.Init(Map("allowedAuthType", "s"), ends);
+            ((ICommunicationNotifier)server).OnMessageReceived(Map("Value", Map("authType", authType)));
+            Assert.True(ends.Closed);
+            Assert.False(ends.Established);
+        }
+
         [Fact]
         public void WrongPasswordClosesAndMissingNodeTimesOut()
         {
