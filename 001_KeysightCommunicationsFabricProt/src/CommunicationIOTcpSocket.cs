@@ -265,11 +265,11 @@ namespace Keysight.CommunicationsFabric.Protocol
                 if (!isServer)
                 {
                     sslStream.AuthenticateAsClient("mProtocol",
-                        null, SslProtocols.Tls, false);
+                        null, SslProtocols.None, false);
                 }
                 else
                 {
-                    sslStream.AuthenticateAsServer(mProtocolCert, false, SslProtocols.Tls, false);
+                    sslStream.AuthenticateAsServer(mProtocolCert, false, SslProtocols.None, false);
                 }
                 if (log.IsDebugEnabled)
                 {

@@ -29,7 +29,6 @@ namespace Tests.Fabric
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (string a in args)
                 psi.ArgumentList.Add(a);
-            psi.Environment["OPENSSL_CONF"] = RemoteRun.OpenSslConf;
             if (home != null) {
                 psi.Environment["HOME"] = home;
                 psi.WorkingDirectory = home;
@@ -108,15 +107,6 @@ namespace Tests.Fabric
             int port = FreePort();
             Url = "tcp://127.0.0.1:" + port;
             Start("Node.dll", "--port", port.ToString(), "--user", "alice:secret", "--kfjson", KfPort.ToString()).WaitFor("listening");
-        }
-
-        public static string OpenSslConf {
-            get {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (!File.Exists(Path.Combine(dir.FullName, "stubs/Node/openssl.cnf")))
-                    dir = dir.Parent;
-                return Path.Combine(dir.FullName, "stubs/Node/openssl.cnf");
-            }
         }
 
         public static int FreePort()

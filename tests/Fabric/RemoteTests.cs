@@ -9,8 +9,7 @@ namespace Tests.Fabric
 {
     /// <summary>
     /// The fabric's remote jobs end to end: the stand-in node (stubs/Node), this process as client A and
-    /// the example program as client B. Securitytype s needs this process run with OPENSSL_CONF at
-    /// stubs/Node/openssl.cnf (TLS 1.0).
+    /// the example program as client B.
     /// </summary>
     public class RemoteTests
     {
@@ -27,8 +26,6 @@ namespace Tests.Fabric
         [InlineData("s", "s")]
         public void ConnectsAndClosesInEachSecurityMode(string securityType, string authType)
         {
-            if (securityType == "s")
-                Assert.True(Environment.GetEnvironmentVariable("OPENSSL_CONF") != null, "run with OPENSSL_CONF=" + RemoteRun.OpenSslConf);
             using (var run = new RemoteRun()) {
                 var options = Map("securityType", securityType);
                 if (authType != null) {
@@ -170,7 +167,6 @@ namespace Tests.Fabric
         [Fact]
         public void LoginTokenConnectsThroughKfJson()
         {
-            Assert.True(Environment.GetEnvironmentVariable("OPENSSL_CONF") != null, "run with OPENSSL_CONF=" + RemoteRun.OpenSslConf);
             using (var run = new RemoteRun()) {
                 run.Establish(null, new ArgMap {
                     { "logintoken", "alice" },
