@@ -157,7 +157,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 {
                     ArgMap hostMap = map.GetArgMap(fullHostId);
                     ArgMap svc = hostMap.GetArgMap(cm.LocalNodeId);
-                    if (svc != null)
+                    if (svc != null && (string.IsNullOrEmpty(hostId) || hostId == cm.LocalNodeId))
                     {
                         if (serviceType.Equals(svc.GetString("svcType", "service")))
                         {
@@ -166,7 +166,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     }
                     foreach (string hid in hostMap.Keys)
                     {
-                        if (cm.LocalNodeId != hid)
+                        if (cm.LocalNodeId != hid && (string.IsNullOrEmpty(hostId) || hostId == hid))
                         {
                             svc = hostMap.GetArgMap(hid);
                             if (serviceType.Equals(svc.GetString("svcType", "service")))

@@ -647,12 +647,12 @@ namespace Keysight.CommunicationsFabric.Protocol {
 				bool replaceAll = updateMap.GetBool( "replaceAll" );
 				string hostId = kvHost.Key;
 				// With replaceAll, every service now held for the host but missing from "add" is
-				// removed, and any "remove" list sent along is ignored. Clearing toRm changes the
-				// caller's map when it held a "remove" entry.
+				// removed, and any "remove" list sent along is ignored. The list is built in a new
+				// map, so neither the caller's map nor the shared empty map is written.
 				if( replaceAll ) {
 					ArgMap currentAll = serviceMap.GetAllByHost( hostId, false );
 					serviceMap.AddRemotes( hostId, toAdd, ignoreAddHost );
-					toRm.Clear();
+					toRm = new ArgMap();
 					foreach( var kv in currentAll ) {
 						string svcName = kv.Key;
 						if( !toAdd.ContainsKey( svcName ) ) {

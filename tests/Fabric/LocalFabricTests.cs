@@ -131,6 +131,35 @@ namespace Tests.Fabric
         }
 
         [Fact]
+        public void AgentRegisterUpdatesTheDirectoryAndFindByRegexKeepsToTheHost()
+        {
+            const string host = "0123456789ABCDEF0123456789ABCDEE";   // a child node
+            ArgMap Register(params object[] update) {
+                var hostUpdate = new ArgMap();
+                for (int i = 0; i < update.Length; i += 2)
+                    hostUpdate[(string)update[i]] = update[i + 1];
+                return cm.CallWait("", "<agent>", "Register", new ArgMap { { "hostIdMap", new ArgMap { { host, hostUpdate } } } }, 10000);
+            }
+            ArgMap Svcs(params string[] names) {
+                var m = new ArgMap();
+                foreach (string n in names)
+                    m[n] = new ArgMap { { "name", n }, { "hostId", host } };
+                return m;
+            }
+            int Found(string hostId, string name) => CommunicationDirectory.GetInstance(cm).FindByRegex(hostId, "^" + name + "$", "service").Count;
+
+            Register("add", Svcs("regA", "regB"));
+            Assert.Equal(1, Found(host, "regA"));
+            Assert.Equal(0, Found(cm.LocalNodeId, "regA"));
+            Assert.Empty(Register("replaceAll", true, "add", Svcs("regA")));
+            Assert.Equal(0, Found("", "regB"));
+            Register("add", Svcs("regB"));
+            Assert.Equal(1, Found("", "regB"));
+            Register("replaceAll", true, "add", new ArgMap());
+            Assert.Equal(0, Found("", "regA") + Found("", "regB"));
+        }
+
+        [Fact]
         public void CallWaitTimesOutWhenServiceNeverAnswers()
         {
             ServiceNoWaitCallback svc = p => { };
