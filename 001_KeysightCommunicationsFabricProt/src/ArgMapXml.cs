@@ -70,10 +70,13 @@ namespace Keysight.CommunicationsFabric.Protocol
 			// them, even though they are not added to the result.
 			var count = 0;
 			do {
-				// Malformed XML before the root element gives an empty map instead of an
-				// exception. Errors raised later, inside Parse, are not caught here.
+				// Malformed XML before the root element, or input that ends before one, gives an
+				// empty map instead of an exception. Errors raised later, inside Parse, are not
+				// caught here.
 				try {
-					reader.Read();
+					if (!reader.Read()) {
+						return new ArgMap();
+					}
 				}
 				catch (XmlException) {
 					return new ArgMap();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Keysight.CommunicationsFabric.Protocol;
 using Xunit;
 
@@ -51,6 +52,8 @@ namespace Tests.Fabric
             Assert.Equal("note", children[1].GetString("text"));
             Assert.Equal(new[] { 2, 3, 4, 5 }, children.Select(c => c.GetInt("_xid")));
             Assert.Empty(ArgMapXml.Decode("<not xml"));
+            var commentsOnly = XmlReader.Create(new StringReader("<!--a--><!--b-->"), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+            Assert.True(System.Threading.Tasks.Task.Run(() => Assert.Empty(ArgMapXml.Decode(commentsOnly, null))).Wait(5000));
         }
 
         [Fact]
