@@ -1172,7 +1172,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 				}
 				// A negative index is never read; it skips this and yields null unless a container
 				// is created.
-				if (list.Count > index) {
+				if (index >= 0 && list.Count > index) {
 					newValue = list[index];
 				}
 				if (createObjs && newValue == null && nextName != null) {
@@ -1183,14 +1183,14 @@ namespace Keysight.CommunicationsFabric.Protocol
 						newValue = new ArgMap();
 					}
 				}
-				if (newValue != null) {
+				if (createObjs && newValue != null) {
 					// Pads with nulls up to the index. For a list of 1 and index 3, two nulls are
 					// added and then slot 3 is appended and set.
 					while (list.Count <= index) {
 						list.Add(null);
 					}
-					// An existing element is written back to itself, so a read-only list throws
-					// here even on a plain read.
+					// Only a walk that creates containers writes here; an existing element is
+					// written back to itself. A plain read leaves the list as it is.
 					list[index] = newValue;
 				}
 			} else {

@@ -94,6 +94,8 @@ namespace Tests.Fabric
             Assert.Throws<InvalidOperationException>(() => m.DecrementReadOnly());
             Assert.False(m.IsReadOnly);
             Assert.Throws<NotSupportedException>(() => ArgMap.Empty.Add("x", 1));
+            var fixedList = new ArgMap { { "l", new List<object> { new ArgMap { { "x", 1 } } }.AsReadOnly() } };
+            Assert.Equal(1, fixedList.GetInt("l|0|x"));   // a read through a list writes nothing
         }
 
         [Fact]
