@@ -116,6 +116,7 @@ namespace Tests.Fabric
         public static TheoryData<string, object, object> Conversions = new TheoryData<string, object, object> {
             { "bool", "On", true }, { "bool", "OFF", false }, { "bool", "", false }, { "bool", "2", true },
             { "bool", "0.0", false }, { "bool", 0.4, false }, { "bool", 3, true }, { "bool", "maybe", true },
+            { "bool", double.NaN, false }, { "bool", 1e30, true }, { "bool", ulong.MaxValue, true },
             { "int", "1,000", 1000 }, { "int", "1.5", -1 }, { "int", 7L, 7 }, { "int", null, -1 },
             { "long", "-5", -5L }, { "long", new TimeSpan(19000000), 1L },
             { "long", new DateTime(1970, 1, 1, 0, 1, 0, DateTimeKind.Utc), 60L },

@@ -76,10 +76,10 @@ namespace Keysight.CommunicationsFabric
             }
             if( value is Boolean)
                 return (bool)value;
-            // Numeric types are true when nonzero after conversion to Int64, so 0.4 counts as 0
-            // and gives false.
+            // Numeric types are true when they round to a nonzero whole number, so 0.4 counts as 0
+            // and gives false. NaN gives false, and values too large for Int64 give true.
             if(CommunicationUtilities.IsNumericType(value.GetType())) {
-                return Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
+                return Math.Abs(Convert.ToDouble(value, CultureInfo.InvariantCulture)) > 0.5;
             }
             // Strings match case-insensitively: "false", "off" and the empty string are false, and
             // "true" and "on" are true. Anything else is parsed as a number, so "2" gives true and
