@@ -420,7 +420,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			return ti;
 		}
 
-		private static DateTimeFormatInfo rfc3339Format = new DateTimeFormatInfo() { ShortDatePattern = "yyyy-MM-dd'T'HH:mm:ss.fffz" };
+		private static DateTimeFormatInfo rfc3339Format = new DateTimeFormatInfo() { ShortDatePattern = "yyyy-MM-dd'T'HH:mm:ss.fffzzz" };
 		private long indentLevel;
 		private long indentOffset;
 		private long maxArrayLen = long.MaxValue;

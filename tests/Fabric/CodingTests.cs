@@ -22,6 +22,7 @@ namespace Tests.Fabric
                 Assert.True(back.DeepEquals(m), json);
             }
             Assert.Equal("{\"a\":[1,2]}", Json.Encode(new ArgMap { { "a", new[] { 1, 2 } } }));
+            Assert.Equal("\"2020-05-06T07:08:09.123+00:00\"", Json.Encode(new DateTime(2020, 5, 6, 7, 8, 9, 123, DateTimeKind.Utc)));
             Assert.Equal(true, Json.Decode(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(" TRUE"))));
         }
 
