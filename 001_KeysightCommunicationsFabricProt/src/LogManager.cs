@@ -63,12 +63,15 @@ namespace Keysight.CommunicationsFabric.Protocol
 		/// <returns>Logger instance</returns>
 		public static Logger GetLogger (string name)
 		{
-			// Frame 1 is the caller of this method; when called through GetLogger(), it is that
-			// overload's frame, so the name is LogManager's own type.
+			// The name is the class of the first frame outside LogManager, so a call through
+			// GetLogger() is named after its caller too.
 			if (name == null) {
 				// set default name to be class name
 				StackTrace stackTrace = new StackTrace ();
-				name = stackTrace.GetFrame (1).GetMethod ().DeclaringType.FullName;
+				int frame = 0;
+				while (stackTrace.GetFrame (frame).GetMethod ().DeclaringType == typeof (LogManager))
+					++frame;
+				name = stackTrace.GetFrame (frame).GetMethod ().DeclaringType.FullName;
 			}
 
 			return new Logger (name);

@@ -29,6 +29,10 @@ namespace Tests.Fabric
                 log.Error("e", new InvalidOperationException("x"));
                 log.Log(LogLevel.Fatal, "f");
                 Assert.Equal(new[] { "Warn:w:", "Error:e:x", "Fatal:f:" }, got);
+                string named = null;
+                LogManager.MessageLogged += (s, e) => named ??= e.LoggerName;
+                LogManager.GetLogger().Error("own name");
+                Assert.Equal(typeof(LoggingTests).FullName, named);
             } finally {
                 LogManager.MessageLogged -= h;
                 LogManager.LogLevelValue = old;
