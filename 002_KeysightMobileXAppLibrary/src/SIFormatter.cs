@@ -83,7 +83,7 @@ namespace Keysight.MobileX.AppLibrary
 
         /// <summary>
         /// Significant digits needed to show a value down to the resolution; e.g. 12.345 at 0.01
-        /// gives floor(1 + 1.09 - (-2)) = 4.
+        /// gives floor(1 + 1.09 - (-2)) = 4. Zero counts from the units digit, so 0 at 0.01 gives 3.
         /// </summary>
         public static int ComputePrecision(double numericValue, double theResolution)
         {
@@ -93,7 +93,7 @@ namespace Keysight.MobileX.AppLibrary
             {
                 theResolution = Math.Abs(theResolution);
                 // Old Java did not always compute occurence of power of x in a log of x correctly.
-                double sigDigs = Math.Log10(Math.Abs(numericValue)) - Math.Log10(theResolution);
+                double sigDigs = (numericValue == 0 ? 0 : Math.Log10(Math.Abs(numericValue))) - Math.Log10(theResolution);
                 computedPrecision = (int)Math.Floor(1 + sigDigs);
                 // Check if resolution is a power of 10 so floating point rounding didn't hurt, 
                 // add a digit if not.

@@ -35,6 +35,8 @@ namespace Tests.AppLibrary
 
             Assert.Equal("12.3 mV", f.Format(0.012345));
             Assert.Equal("1.2346 V", f.Format(1.23456));
+            // Zero shows the resolution's decimal places.
+            Assert.Equal("0.0000 V", f.Format(0));
         }
 
         [Fact]
@@ -44,6 +46,7 @@ namespace Tests.AppLibrary
             Assert.Equal("0.00123 deg", new SIFormatter().SetUnit("deg").SetCompactFormat(3, 0, false).Format(0.0012345));
             // dB units count decimal places rather than significant digits.
             Assert.Equal("-3.46 dBm", new SIFormatter().SetUnit("dBm").SetCompactFormat(0, 0.01, false).Format(-3.456));
+            Assert.Equal("0.00 dBm", new SIFormatter().SetUnit("dBm").SetCompactFormat(0, 0.01, false).Format(0));
         }
 
         [Fact]
