@@ -90,15 +90,15 @@ namespace Keysight.MobileX.AppLibrary
             if (name.Contains("Agilent") || name.Contains("Keysight"))
             {
                 Device existingDev;
-                // The same Java device object already known means a repeat broadcast and is
-                // ignored; a different object at that address replaces the old one, which is
-                // closed first.
+                // Each broadcast carries a new Java device object; one equal to the known device
+                // (the platform compares addresses) is a repeat and is ignored, so a rescan keeps
+                // the known device and its connection.
                 if (AllDevices.TryGetValue(btDev.Address, out existingDev))
                 {
                     var existingAndroidDev = existingDev as AndroidDevice;
                     if (existingAndroidDev != null)
                     {
-                        if (existingAndroidDev.AnroidDev == btDev)
+                        if (existingAndroidDev.AnroidDev.Equals(btDev))
                             return;
                         existingDev.Close();
                     }

@@ -64,6 +64,10 @@ namespace Android.Bluetooth
         public string Name { get; set; }
         public string Address { get; private set; }
         public Bond BondState { get; set; }
+
+        // As on the platform, two device objects are equal when their addresses are.
+        public override bool Equals(object o) => o is BluetoothDevice d && d.Address == Address;
+        public override int GetHashCode() => Address.GetHashCode();
     }
 
     public class BluetoothSocket

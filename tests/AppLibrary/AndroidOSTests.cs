@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Android.App;
 using Android.Bluetooth;
 using Android.Telephony;
@@ -62,7 +61,7 @@ namespace Tests.AppLibrary
         }
 
         [Fact]
-        public void Discovery_ReportsAcceptedDevicesOnce_ReplacesAndClosesOld_CompletesScan()
+        public void Discovery_ReportsAcceptedDevicesOnce_RescanKeepsKnownDevice_CompletesScan()
         {
             var radio = new BluetoothAdapter { IsEnabled = true };
             BluetoothAdapter.DefaultAdapter = radio;
@@ -81,21 +80,12 @@ namespace Tests.AppLibrary
             Assert.Equal("00:11:22:33:44:55", first["address"]);
             Assert.Equal(true, first["bonded"]);
 
-            // The same device object again is a repeat.
+            // A rescan's broadcast carries a new object for the same device: a repeat, so the
+            // known device is kept.
+            radio.DevicesInRange[0] = new BluetoothDevice("Keysight U1282A", meter.Address, Bond.Bonded);
             discovery.StartScan(() => completed++);
             Assert.Equal(2, completed);
             Assert.Single(found);
-
-            // A new object at the same address replaces the old one, which is closed.
-            var oldDevice = (Device)first["device"];
-            var closed = new ManualResetEventSlim();
-            oldDevice.ConnectionStatus = ConnectionStatus.Connected;
-            oldDevice.ConnectionStatusChanged += (s, e) => { if (e.Status == ConnectionStatus.NotConnected) closed.Set(); };
-            radio.DevicesInRange[0] = new BluetoothDevice("Keysight U1282A", meter.Address, Bond.None);
-            discovery.StartScan(null);
-            Assert.Equal(2, found.Count);
-            Assert.Equal(false, found[1]["bonded"]);
-            Assert.True(closed.Wait(5000));
         }
 
         [Fact]
