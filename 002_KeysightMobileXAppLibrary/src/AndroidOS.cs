@@ -61,8 +61,10 @@ namespace Keysight.MobileX.AppLibrary
 
 		public override void SendSms (string destination, string source, string message)
 		{
-			// Null sent and delivery intents mean no delivery status is reported.
-			KeysightAndroid.Telephony.SmsManager.Default.SendTextMessage(destination, source, message, null, null);
+			// The phone sends from its own number, so source is not passed: the second argument is
+			// the service centre, null for the default. Null sent and delivery intents mean no
+			// delivery status is reported.
+			KeysightAndroid.Telephony.SmsManager.Default.SendTextMessage(destination, null, message, null, null);
 		}
 
 		/// <summary>

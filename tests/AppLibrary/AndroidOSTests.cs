@@ -89,10 +89,10 @@ namespace Tests.AppLibrary
         }
 
         [Fact]
-        public void SendSms_ReachesSender()
+        public void SendSms_ReachesSender_SourceIsNoServiceCentre()
         {
             string text = "hello " + Guid.NewGuid();
-            os.SendSms("5551234", null, text);
+            os.SendSms("5551234", "5550000", text);
             Assert.Contains(Tuple.Create("5551234", (string)null, text), SmsManager.Default.Sent);
         }
 
