@@ -48,6 +48,12 @@ namespace Keysight.MobileX.Viewer.KfAndroid
             scanner.Scan(options).ContinueWith(
                 (antecedent) =>
                 {
+                    // A failed scan (no camera access, a scanner that can't start) reports its error.
+                    if (antecedent.IsFaulted)
+                    {
+                        onError?.Invoke(antecedent.Exception.GetBaseException().Message);
+                        return;
+                    }
                     // A null result means the user left the scanner without a code, which is
                     // reported as a cancel.
                     if (antecedent.Result == null)

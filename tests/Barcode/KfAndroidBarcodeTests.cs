@@ -42,9 +42,11 @@ namespace Tests.Barcode
         }
 
         [Fact]
-        public void ScanWithoutCodeIsCanceled()
+        public void ScanWithoutCodeIsCanceled_FailedScanIsAnError()
         {
             Assert.Equal(("error", "Canceled."), Scan(new[] { Res(1280, 720) }, new byte[1280 * 720 * 4]));
+            // A camera whose only resolution is 0x0 can't start the scan.
+            Assert.Equal("error", Scan(new[] { Res(0, 0) }, new byte[0]).Item1);
         }
 
         [Fact]
