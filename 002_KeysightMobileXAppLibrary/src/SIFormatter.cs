@@ -498,9 +498,9 @@ namespace Keysight.MobileX.AppLibrary
                                 break;
                             }
                         }
-                        workingString.Append(subStrTrim.Substring(0, i));
-                        // Trailing zeros are dropped so the speech does not read them out.
-                        workingString = gobbleZeros(workingString);
+                        // Trailing zeros of this number alone are dropped so the speech does not
+                        // read them out.
+                        workingString.Append(gobbleZeros(new StringBuilder(subStrTrim.Substring(0, i))));
 
                         // SI prefix
                         if (i != subStrTrim.Length)
