@@ -498,6 +498,10 @@ namespace Keysight.MobileX.AppLibrary
                                 break;
                             }
                         }
+                        if (workingString.Length > 0 && i > 0)
+                        {
+                            workingString.Append(" ");
+                        }
                         // Trailing zeros of this number alone are dropped so the speech does not
                         // read them out.
                         workingString.Append(gobbleZeros(new StringBuilder(subStrTrim.Substring(0, i))));
