@@ -509,10 +509,12 @@ namespace Keysight.MobileX.AppLibrary
                         // SI prefix
                         if (i != subStrTrim.Length)
                         {
-                            string dummy;
-                            // Only the first character after the number is tried as a prefix; if
-                            // it is not one, the whole rest is read as a unit.
-                            _unitPrefixToSpeech.TryGetValue(subStrTrim.Substring(i, 1), out dummy);
+                            string dummy = null;
+                            // Only the first character after the number is tried as a prefix, and
+                            // not when the rest is a known unit such as "Pa"; without a prefix the
+                            // whole rest is read as a unit.
+                            if (!_unitToSpeech.ContainsKey(subStrTrim.Substring(i)))
+                                _unitPrefixToSpeech.TryGetValue(subStrTrim.Substring(i, 1), out dummy);
                             if (dummy != null)
                             {
                                 if (workingString.Length > 0)
