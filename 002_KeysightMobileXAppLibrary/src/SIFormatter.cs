@@ -399,6 +399,7 @@ namespace Keysight.MobileX.AppLibrary
             {"y", "yocto"},
             {"z", "zepto"},
             {"a", "atto"},
+            {"f", "femto"},
             {"p", "pico"},
             {"n", "nano"},
             {"u", "micro"},
