@@ -383,6 +383,8 @@ namespace Keysight.MobileX.AppLibrary
             if (unit == null)
             {
                 unit = "";
+                isDbUnit = false;
+                isNoPrefixUnit = false;
             }
             else
             {
