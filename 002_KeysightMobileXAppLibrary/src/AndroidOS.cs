@@ -62,9 +62,11 @@ namespace Keysight.MobileX.AppLibrary
 		public override void SendSms (string destination, string source, string message)
 		{
 			// The phone sends from its own number, so source is not passed: the second argument is
-			// the service centre, null for the default. Null sent and delivery intents mean no
-			// delivery status is reported.
-			KeysightAndroid.Telephony.SmsManager.Default.SendTextMessage(destination, null, message, null, null);
+			// the service centre, null for the default. A text longer than one SMS goes in parts,
+			// which the receiving phone joins. Null sent and delivery intents mean no delivery
+			// status is reported.
+			var sms = KeysightAndroid.Telephony.SmsManager.Default;
+			sms.SendMultipartTextMessage(destination, null, sms.DivideMessage(message), null, null);
 		}
 
 		/// <summary>

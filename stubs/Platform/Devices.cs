@@ -92,9 +92,24 @@ namespace Android.Telephony
         /// </summary>
         public ConcurrentQueue<Tuple<string, string, string>> Sent { get; } = new ConcurrentQueue<Tuple<string, string, string>>();
 
-        public void SendTextMessage(string destinationAddress, string scAddress, string text, Android.App.PendingIntent sentIntent, Android.App.PendingIntent deliveryIntent)
+        /// <summary>
+        /// The parts of a text: one up to 160 characters, else parts of 153, as for plain GSM text.
+        /// </summary>
+        public IList<string> DivideMessage(string text)
         {
-            Sent.Enqueue(Tuple.Create(destinationAddress, scAddress, text));
+            var parts = new List<string>();
+            int size = text.Length <= 160 ? 160 : 153;
+            for (int i = 0; i < text.Length; i += size)
+                parts.Add(text.Substring(i, Math.Min(size, text.Length - i)));
+            return parts;
+        }
+
+        /// <summary>
+        /// Records one message, its parts joined as the receiving phone shows them.
+        /// </summary>
+        public void SendMultipartTextMessage(string destinationAddress, string scAddress, IList<string> parts, IList<Android.App.PendingIntent> sentIntents, IList<Android.App.PendingIntent> deliveryIntents)
+        {
+            Sent.Enqueue(Tuple.Create(destinationAddress, scAddress, string.Concat(parts)));
         }
     }
 }
