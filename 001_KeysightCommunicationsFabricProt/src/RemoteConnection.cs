@@ -72,7 +72,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
         /// <summary>
         /// A regex for the host:port pattern
         /// </summary>
-        Regex hostPortRe = new Regex("^[a-zA-Z][a-zA-Z0-9.]*:[0-9]+$");
+        Regex hostPortRe = new Regex("^[a-zA-Z0-9][a-zA-Z0-9.-]*:[0-9]+$");
 
         /// <summary>
         /// Key-value pairs for options
@@ -483,6 +483,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
             EventHandler<ConnectionStatusEventArgs> oh = null;
             EventHandler<ConnectionStatusEventArgs> ah;
             lock(typeof(RemoteConnection)) {
+                curStatus = newStatus;
                 ah = statusHandlers;
                 switch (newStatus) {
                 case ConnectionStatus.Connected:

@@ -33,7 +33,13 @@ namespace Tests.Fabric
                     options["user"] = "alice";
                     options["pw"] = "secret";
                 }
-                run.Connect(options);
+                run.Establish(run.Url.Substring("tcp://".Length), options);   // host:port, no prefix
+                RemoteConnection.WaitForConnected(15000);
+                var told = new List<ConnectionStatus>();
+                EventHandler<ConnectionStatusEventArgs> late = (s, e) => told.Add(e.Status);
+                RemoteConnection.OnConnectionStatusChanged += late;   // told the current status at once
+                RemoteConnection.OnConnectionStatusChanged -= late;
+                Assert.Equal(new[] { ConnectionStatus.Connected }, told);
                 RemoteConnection.Close();
                 var seen = run.Statuses.Select(e => e.Status).ToList();
                 Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Connected }, seen.Take(2));
