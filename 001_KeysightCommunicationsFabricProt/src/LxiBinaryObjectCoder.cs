@@ -1573,11 +1573,11 @@ namespace Keysight.CommunicationsFabric.Protocol
 			if (!hasReceivedFlags)
 			{
 				// first time we are sending to the client, tell it how we decode values
-				AddInt16(1); AddByte(LXI_USERDATA_CUSTOM_LITTLE_ENDIAN_ARRAY); AddByte(FLAGS1_LITTLE_ENDIAN_ARRAY);
+				AddInt16(1); AddByte(LXI_USERDATA_CUSTOM_LITTLE_ENDIAN_ARRAY); AddByte(dataArrayBigEndian ? (byte)0 : FLAGS1_LITTLE_ENDIAN_ARRAY);
 			}
 			if (!hasDecodedMsg || hasReceivedFlags)
 			{
-				AddInt16(1); AddByte(LXI_USERDATA_CUSTOM_FLAGS); AddByte(FLAGS1_LITTLE_ENDIAN_ARRAY | FLAGS1_TIMESTAMP_FIXED);
+				AddInt16(1); AddByte(LXI_USERDATA_CUSTOM_FLAGS); AddByte((byte)((dataArrayBigEndian ? 0 : FLAGS1_LITTLE_ENDIAN_ARRAY) | FLAGS1_TIMESTAMP_FIXED));
 			}
 
 			EncodeObject(null, messages);

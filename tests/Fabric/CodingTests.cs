@@ -101,6 +101,10 @@ namespace Tests.Fabric
             Assert.True(back.DeepEquals(m));
             var top = (ArgList)new LxiBinaryObjectCoder().Decode(new MemoryStream(new LxiBinaryObjectCoder().Encode(list)));
             Assert.Equal(list, top);
+
+            var bigEndian = new LxiBinaryObjectCoder();
+            bigEndian.SetOptions(new ArgMap { { "lxiBigEndian", true } });
+            Assert.True(new LxiBinaryObjectCoder().DecodeToArgMap(bigEndian.Encode(m)).DeepEquals(m));
         }
     }
 }
