@@ -992,7 +992,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			}
 			else
 			{
-				len |= 0;
+				len |= unchecked((long)0xC000000000000000);
 				AddInt64(len);
 			}
 		}

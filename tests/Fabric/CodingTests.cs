@@ -105,6 +105,15 @@ namespace Tests.Fabric
             var bigEndian = new LxiBinaryObjectCoder();
             bigEndian.SetOptions(new ArgMap { { "lxiBigEndian", true } });
             Assert.True(new LxiBinaryObjectCoder().DecodeToArgMap(bigEndian.Encode(m)).DeepEquals(m));
+
+            var huge = new byte[1 << 30];   // a length of 2^30 takes the 64-bit length form
+            huge[huge.Length - 1] = 7;
+            var hugeStream = new MemoryStream(huge.Length + 100);
+            new LxiBinaryObjectCoder().Encode(hugeStream, new ArgMap { { "huge", huge } });
+            hugeStream.Position = 0;
+            var hugeBack = (Array)((ArgMap)new LxiBinaryObjectCoder().Decode(hugeStream))["huge"];
+            Assert.Equal(huge.Length, hugeBack.Length);
+            Assert.Equal(7, Convert.ToInt32(hugeBack.GetValue(huge.Length - 1)));
         }
     }
 }
