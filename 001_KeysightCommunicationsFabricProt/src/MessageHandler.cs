@@ -156,7 +156,9 @@ namespace Keysight.CommunicationsFabric.Protocol
             StringBuilder buffer = new StringBuilder();
             buffer.Append("MH #" + this.ConnectionNumberString);
             buffer.Append(" [" + (this.RemoteAppName ?? "Unknown App") + "]: ");
-            buffer.Append(string.Format(CultureInfo.InvariantCulture, format, args));
+            // Text without arguments is taken as it is, so braces from remote names or exception
+            // messages are not read as format items.
+            buffer.Append(args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args));
 
             log.Log(level, buffer.ToString());
         }
