@@ -194,6 +194,7 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
     void ICommMgrInternal.RemoveHostHandler(string destHost, string causedBy, HandlerDeliveryFunc cb)
     {
         DestinationChangedCallback last = null;
+        bool gone = false;
 
         if (destHost.Length > 0 && destHost[0] == '/')
             throw new ArgumentException("Invalid destHost, starts w/ '/'");
@@ -210,6 +211,7 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
                 // gone.
                 if (hostHandlers.Count == 0) {
                     host2Handlers.Remove(destHost);
+                    gone = true;
                     if (hostDisconnectHandlers.ContainsKey("<all>"))
                         last += hostDisconnectHandlers["<all>"];
                     if (hostDisconnectHandlers.ContainsKey(destHost)) {
@@ -221,9 +223,11 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
                 }
             }
 
-            // Disconnect callbacks run under the lock, like connect callbacks.
-            if (last != null) {
-                last(destHost, causedBy);
+            // Disconnect callbacks run under the lock, like connect callbacks. The event is raised
+            // even when no callback is registered, as on connect.
+            if (gone) {
+                if (last != null)
+                    last(destHost, causedBy);
                 OnNodeConnectionChanged(false, destHost, causedBy);
             }
         }
