@@ -885,10 +885,20 @@ namespace Keysight.CommunicationsFabric.Protocol {
 
 				((ICommunicationManager)cm).RemoveNodeDisconnectHandler(null, HostDisconnectHandler);
 
-				subscribers.Clear();
-				localSubscribers.Clear();
-				resp2CallInfo.Clear();
-				destHost2CallInfo.Clear();
+				// The tables are cleared under the lock the timeout timer takes, and calls still
+				// waiting get an error, as on a host disconnect, instead of waiting forever.
+				List<CallInfo> pending;
+				lock (dictLock) {
+					subscribers.Clear();
+					localSubscribers.Clear();
+					pending = new List<CallInfo>(resp2CallInfo.Values);
+					resp2CallInfo.Clear();
+					destHost2CallInfo.Clear();
+				}
+				foreach (CallInfo ci in pending) {
+					CallErrorCb(ci.ErrorCb, "Closed while waiting for response", MessageErrorCode.Disconnected);
+					ci.Close();
+				}
 
 				CommDir.Destroy();
 

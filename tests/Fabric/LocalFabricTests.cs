@@ -175,6 +175,28 @@ namespace Tests.Fabric
         }
 
         [Fact]
+        public void DisposeAnswersCallsStillWaitingWithAnError()
+        {
+            // A second manager, as CreateWithFixedId makes (and disposes) when two threads race.
+            var second = (CommunicationManager)Activator.CreateInstance(typeof(CommunicationManager),
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { "second" }, null);
+            second.AddService("silent", p => { }, null);
+            MessageException error = null;
+            var caller = new Thread(() => {
+                try {
+                    second.CallWait("", "silent", "op", null, 60000);
+                } catch (MessageException e) {
+                    error = e;
+                }
+            });
+            caller.Start();
+            Thread.Sleep(300);
+            second.Dispose();
+            Assert.True(caller.Join(5000));
+            Assert.Equal(MessageErrorCode.Disconnected, error.MessageErrorCode);
+        }
+
+        [Fact]
         public void MServiceServesRequestsOnItsWorkerUntilClosed()
         {
             int caller = Thread.CurrentThread.ManagedThreadId;
