@@ -791,6 +791,11 @@ namespace Keysight.CommunicationsFabric.Protocol {
 			}
 			finally {
 				remoteQueryActive = 0;
+				// A request that came after the last check, while the flag was still set, starts
+				// the next worker here.
+				if( needToStartQuery && !String.IsNullOrEmpty( cm.RemoteNodeId ) ) {
+					QueryRemoteVersion();
+				}
 			}
 		}
 
