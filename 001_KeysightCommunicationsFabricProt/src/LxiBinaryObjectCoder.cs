@@ -880,6 +880,10 @@ namespace Keysight.CommunicationsFabric.Protocol
 
 				default:
 					Console.Out.WriteLine("skipping " + Convert.ToString(lxiLength, CultureInfo.InvariantCulture) + " unrecognized bytes");
+					for (int i = 0; i < lxiLength; i++)
+					{
+						ReadInt8();
+					}
 					break;
 			}
 			return newItem;
