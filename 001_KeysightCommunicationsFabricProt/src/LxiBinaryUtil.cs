@@ -209,7 +209,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, byte[] data, int offset, int count, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (byte* p = &data[offset])
             {
@@ -218,7 +218,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, sbyte[] data, int offset, int count, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (sbyte* p = &data[offset])
             {
@@ -227,7 +227,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, short[] data, int offset, int count, bool swap, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (short* p = &data[offset])
             {
@@ -236,7 +236,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, int[] data, int offset, int count, bool swap, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (int* p = &data[offset])
             {
@@ -245,7 +245,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, long[] data, int offset, int count, bool swap, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (long* p = &data[offset])
             {
@@ -254,7 +254,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         }
         internal unsafe static void CopyToStream(LxiByteStream output, float[] data, int offset, int count, bool swap, byte[] tempBuffer)
         {
-            if (data.Length == 0)
+            if (count == 0)
                 return;
             fixed (float* p = &data[offset])
             {
