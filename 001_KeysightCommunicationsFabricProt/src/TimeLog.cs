@@ -210,7 +210,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
                 end = logSize;
             }
 
-            Console.WriteLine("############# Time Log ##############");
+            writeMethod("############# Time Log ##############");
             long lastTimestamp = 0;
             // i counts entries and start is the ring index, which wraps back to 0 at logSize.
             for (int i = 0; i < end; i++) {

@@ -56,24 +56,25 @@ namespace Tests.Fabric
             log.Stamp("b {0}-{1}", 1, 2);
             var lines = new List<string>();
             log.Dump(lines.Add);
-            Assert.Equal(2, lines.Count);
-            Assert.Matches(@"^\d+\.\d{6} \+0\.000000 \(tl\) a$", lines[0]);
-            Assert.Matches(@"^\d+\.\d{6} \+\d+\.\d{6} \(tl\) b 1-2$", lines[1]);
+            Assert.Equal(3, lines.Count);
+            Assert.Equal("############# Time Log ##############", lines[0]);
+            Assert.Matches(@"^\d+\.\d{6} \+0\.000000 \(tl\) a$", lines[1]);
+            Assert.Matches(@"^\d+\.\d{6} \+\d+\.\d{6} \(tl\) b 1-2$", lines[2]);
 
             log.Stamp("c");
             log.Stamp("d {0}", "x");
             log.Stamp("bad {5}", 1);
             lines.Clear();
             log.Dump(lines.Add);
-            Assert.Equal(3, lines.Count);
-            Assert.EndsWith("(tl) c", lines[0]);
-            Assert.EndsWith("(tl) d x", lines[1]);
-            Assert.Equal("bad {5} (Exception formatting)", lines[2]);
+            Assert.Equal(4, lines.Count);
+            Assert.EndsWith("(tl) c", lines[1]);
+            Assert.EndsWith("(tl) d x", lines[2]);
+            Assert.Equal("bad {5} (Exception formatting)", lines[3]);
 
             log.Clear();
             lines.Clear();
             log.Dump(lines.Add);
-            Assert.Empty(lines);
+            Assert.Single(lines);
         }
 
         [Fact]
