@@ -105,7 +105,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 				var sb = new System.Text.StringBuilder();
 				sb.AppendFormat(CultureInfo.InvariantCulture, "{0:MM/dd H:mm:ss.fff} [Process '{1}': {2}] [{3}] {4} - {5} - {6}", Time, Process.ProcessName, Process.Id, threadName, LogLevel.Name, LoggerName, Message);
 				string exceptionString = null;
-				if (Exception != null && Exception.StackTrace != null)
+				if (Exception != null)
 				{
 					exceptionString = Exception.GetType().Name + ":" + Exception.Message + "\n" + Exception.StackTrace;
 				}
