@@ -23,7 +23,8 @@ namespace Keysight.CommunicationsFabric.Protocol
         // even if the message handler is closed before it is initialized.  This ensures that
         // for any point in time, there is only one message handler with any given number.
         //
-        // Accesses to this variable are not thread protected.
+        // It is incremented atomically, so handlers made at once on different threads get
+        // different numbers.
         //
         private static int mhCount;
         #endregion
@@ -101,9 +102,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             this.remoteHandler = remoteHandler;
             this.log = log;
 
-            // The increment is not atomic, so handlers created at the same time on different
-            // threads could get the same number.
-            ConnectionNumber = mhCount++;
+            ConnectionNumber = Interlocked.Increment(ref mhCount) - 1;
             ConnectionNumberString = Convert.ToString(ConnectionNumber, CultureInfo.InvariantCulture);
             name = (isServer ? "Server" : "Client") + " MH #" + ConnectionNumberString;
 
