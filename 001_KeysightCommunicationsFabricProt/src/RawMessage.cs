@@ -343,6 +343,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (Error != null)
                 strBuild.Append(", \"error\":\"" + Error.ToString() + "\"");
 
+            strBuild.Append("}");
             return strBuild.ToString();
         }
         #endregion
