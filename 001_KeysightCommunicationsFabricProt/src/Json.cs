@@ -600,7 +600,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			{
 				buffer.Append(valStr.ToLower(CultureInfo.InvariantCulture));
 			}
-			else if (value is ValueType || value == null)
+			else if (CommunicationUtilities.IsNumericType(value.GetType()) && !(value is Enum))
 			{
 				buffer.Append(valStr);
 			}
