@@ -508,11 +508,12 @@ namespace Keysight.CommunicationsFabric.Protocol
 			buffer.Append("{");
 			indentLevel += indentOffset;
 			Indent(buffer);
-			foreach (string k in m.Keys)
+			foreach (object key in m.Keys)
 			{
+				string k = Convert.ToString(key, CultureInfo.InvariantCulture);
 				if (k != null)
 				{
-					object o = m[k];
+					object o = m[key];
 					if (!_first)
 					{
 						buffer.Append(",");
