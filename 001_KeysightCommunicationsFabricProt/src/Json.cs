@@ -224,6 +224,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
 
 				case 'n': // null token value
+				case 'e': // end of input
 				case '"': // string token value
 				case '0': // numeric token value
 				case 'b': // boolean token value
@@ -394,7 +395,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 					case '\t':
 					case '\n':
 					case '\r':
-						if (ti.Token != 0 || ps.Str.Length < ps.Pos)
+						if (ti.Token != 0 || ps.Str.Length <= ps.Pos)
 						{
 							break; // break out of while
 						}
