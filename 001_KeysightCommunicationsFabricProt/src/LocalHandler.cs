@@ -570,7 +570,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 		internal ArgMap CallWait(string host, string servicePath, string opId,
 			ArgMap payload, long timeoutMilliseconds) {
 			cm.CheckIfCalledFromHandler();
-			EventWaitHandle waitEVM = new EventWaitHandle(false, EventResetMode.ManualReset);
+			using EventWaitHandle waitEVM = new EventWaitHandle(false, EventResetMode.ManualReset);
 			ArgMap resAA = new ArgMap();
 			void callLocalCallback(ArgMap res) {
 				CallWaitCb(waitEVM, resAA, res);
