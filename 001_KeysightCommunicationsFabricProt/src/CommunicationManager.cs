@@ -601,7 +601,9 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
         }
 
         // This flag is thread-static and marks the handler context for CheckIfCalledFromHandler.
-        // It is cleared at the end, but it is not reset if the release code throws.
+        // It is restored at the end, so a delivery nested in a handler leaves the outer handler
+        // marked; it is not restored if the release code throws.
+        bool outerCalledFromHandler = calledFromHandler;
         calledFromHandler = true;
         if (deliveryFunctions.Count > 0) {
             for (int i = 0; i < deliveryFunctions.Count; i++) {
@@ -632,7 +634,7 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
             if (!message.PayloadReleased)
                 message.Payload.DecrementReadOnly();
         }
-        calledFromHandler = false;
+        calledFromHandler = outerCalledFromHandler;
     }
 
     public void Publish(string topic, ArgMap payload)
