@@ -786,6 +786,7 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
 
             if (localHand != null)
                 localHand.Dispose();
+            _disposingEWH.Close();
         }
 
         // Clearing the singleton lets Instance create a fresh manager after disposal.
