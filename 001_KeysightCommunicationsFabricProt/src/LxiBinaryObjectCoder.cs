@@ -1252,8 +1252,8 @@ namespace Keysight.CommunicationsFabric.Protocol
 				DateTime[] content = (DateTime[])obj;
 				if ((receivedFlags & FLAGS1_TIMESTAMP_FIXED) != 0)
 				{
-					EncodeArrayHeader(LXI_USERDATA_CUSTOM_TIMESTAMP_UTC, content.Length, content.Length * 12);
-					for (int i = 0; i < content.Length; i++)
+					EncodeArrayHeader(LXI_USERDATA_CUSTOM_TIMESTAMP_UTC, length, length * 12);
+					for (int i = offset; i < offset + length; i++)
 					{
 						DateTime newTime = content[i];
 						AddTimeRepresentation(newTime);
@@ -1261,8 +1261,8 @@ namespace Keysight.CommunicationsFabric.Protocol
 				}
 				else
 				{
-					EncodeArrayHeaderCount(LXI_USERDATA_ASCII, content.Length);
-					for (int i = 0; i < content.Length; i++)
+					EncodeArrayHeaderCount(LXI_USERDATA_ASCII, length);
+					for (int i = offset; i < offset + length; i++)
 					{
 						String dtString = ConvertDateTime2String(content[i]);
 						EncodeString(dtString);
