@@ -473,8 +473,10 @@ namespace Keysight.CommunicationsFabric.Protocol
 		}
 
 		bool ICollection<KeyValuePair<string, object>>.Remove(KeyValuePair<string, object> item) {
-			// Removes through the inner dictionary without checking IsReadOnly, unlike
-			// Remove(string).
+			// Fails on a read-only map, like Remove(string).
+			if (IsReadOnly) {
+				throw new NotSupportedException("Remove called on readonly ArgMap");
+			}
 			return Collection.Remove(item);
         }
 
