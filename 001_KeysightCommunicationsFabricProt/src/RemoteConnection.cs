@@ -393,8 +393,9 @@ namespace Keysight.CommunicationsFabric.Protocol {
         [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
         public void OnConnected(ArgMap connInfo) {
             lock (statusLock) {
-                if (lastStatus >= MessageHandler.StatusEnum.Disconnected) {
-                    // Once disconnected (or later, like closed) we don't animate this class back to connected
+                if (lastStatus > MessageHandler.StatusEnum.Disconnected) {
+                    // Once closed (or failed) we don't animate this class back to connected; a
+                    // disconnected one is connected again when its link comes back.
                     return;
                 }
 
