@@ -35,6 +35,7 @@ namespace Tests.Fabric
                 }
                 run.Establish(run.Url.Substring("tcp://".Length), options);   // host:port, no prefix
                 RemoteConnection.WaitForConnected(15000);
+                Assert.True(RemoteRun.WaitUntil(() => { lock (run.Statuses) return run.Statuses.Any(e => e.Status == ConnectionStatus.Connected); }));
                 var told = new List<ConnectionStatus>();
                 EventHandler<ConnectionStatusEventArgs> late = (s, e) => told.Add(e.Status);
                 RemoteConnection.OnConnectionStatusChanged += late;   // told the current status at once
