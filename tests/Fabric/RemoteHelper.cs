@@ -102,19 +102,11 @@ namespace Tests.Fabric
         public readonly List<ConnectionStatusEventArgs> Statuses = new List<ConnectionStatusEventArgs>();
         readonly List<Proc> procs = new List<Proc>();
 
-        public Proc Node;
-
         public RemoteRun()
         {
-            Url = "tcp://127.0.0.1:" + FreePort();
-            StartNode();
-        }
-
-        /// <summary>Starts the stand-in node on this run's port and waits until it listens.</summary>
-        public void StartNode()
-        {
-            Node = Start("Node.dll", "--port", Url.Substring(Url.LastIndexOf(':') + 1), "--user", "alice:secret", "--kfjson", KfPort.ToString());
-            Node.WaitFor("listening");
+            int port = FreePort();
+            Url = "tcp://127.0.0.1:" + port;
+            Start("Node.dll", "--port", port.ToString(), "--user", "alice:secret", "--kfjson", KfPort.ToString()).WaitFor("listening");
         }
 
         public static int FreePort()

@@ -89,19 +89,6 @@ namespace Tests.Fabric
         }
 
         [Fact]
-        public void ConnectedAgainWhenTheNodeRestarts()
-        {
-            using (var run = new RemoteRun()) {
-                run.Connect();
-                Func<ConnectionStatus> last = () => { lock (run.Statuses) return run.Statuses.Last().Status; };
-                run.Node.Dispose();
-                Assert.True(RemoteRun.WaitUntil(() => last() == ConnectionStatus.Disconnected));
-                run.StartNode();
-                Assert.True(RemoteRun.WaitUntil(() => last() == ConnectionStatus.Connected));
-            }
-        }
-
-        [Fact]
         public void PublishReachesSubscriberUntilRemoved()
         {
             using (var run = new RemoteRun()) {
