@@ -579,8 +579,7 @@ namespace Keysight.MobileX.Viewer
 
         private void PushTask(MAppTask task)
         {
-            MAppTask t = task;
-            string appName = t.mAppInfoMap.GetString("name", "unknown");
+            string appName = task.mAppInfoMap.GetString("name", "unknown");
             // Local copy, so a concurrent OnDestroy clearing homeMApp can't cause a null
             // dereference halfway through.
             IHomeMApp h = homeMApp; // avoid potential threading issue
@@ -593,7 +592,7 @@ namespace Keysight.MobileX.Viewer
                 if (!mAppStack.TryPeek(out prevApp))
                     prevApp = null;
 
-                int popTo = t.mAppInfoMap.GetInt("popTo", -1);
+                int popTo = task.mAppInfoMap.GetInt("popTo", -1);
                 // A popTo of zero or less means "don't pop". MaxValue keeps the loop below from
                 // running.
                 if (popTo <= 0)
@@ -621,7 +620,7 @@ namespace Keysight.MobileX.Viewer
 
                 KfMApp currentApp = new KfMApp(parentApp);
                 OS.Instance.TimeLog.Stamp("GenMViewerHelper:Task: Loading GUI for {0}", appName);
-                currentApp.LoadGui(t.mAppInfoMap);
+                currentApp.LoadGui(task.mAppInfoMap);
                 // Only the root mApp hides the back button.
                 currentApp.ShowBackButton = parentApp != null;
                 mAppStack.Push(currentApp);
