@@ -285,8 +285,7 @@ namespace Keysight.MobileX.Viewer
                     OS.Instance.PutSettings(SETTINGS_GROUP_NAME, settings);
 
                     payload = new ArgMap();
-                    ArgMap value = dm;
-                    payload["value"] = value;
+                    payload["value"] = dm;
                     // Publishing on the topic this handler subscribes to may call the handler
                     // again. That nested call has no enableIncrement, so it goes to the plain
                     // merge branch.
