@@ -692,7 +692,6 @@ namespace Keysight.MobileX.Viewer
 
         private void StatusChangedRelay(object sender, KfMAppStatusChangedEventArgs e)
         {
-            KfMApp kfMApp = (KfMApp)sender;
             if (homeMApp != null)
             {
                 homeMApp.MAppStatusChange(e.status);
