@@ -598,7 +598,7 @@ namespace Keysight.MobileX.Viewer
                     popTo = Int32.MaxValue;
 
                 // Remove anything above popTo level. Premature popTo will be handled by MAppPopped so the mApp can clean itself up. 
-                bool first = false;
+                bool prevAppPopped = false;
                 // Example: a stack of 4 with popTo=2 pops two mApps. The first popped is prevApp,
                 // which stays open until the new UI is shown. The others close at once.
                 while (popTo < mAppStack.Count)
@@ -607,8 +607,8 @@ namespace Keysight.MobileX.Viewer
                     if (!mAppStack.TryPop(out topApp))
                         topApp = null;
                     h.MAppPopped(mAppStack.Count - 1);
-                    if (!first)
-                        first = true;
+                    if (!prevAppPopped)
+                        prevAppPopped = true;
                     else if (topApp != null)
                         topApp.Close();
                 }
@@ -629,7 +629,7 @@ namespace Keysight.MobileX.Viewer
                 SwitchMApp(popTo, true, currentApp, prevApp);
                 // prevApp was popped above, so it is closed only after SwitchMApp has queued the
                 // UI change from it.
-                if (first && prevApp != null)
+                if (prevAppPopped && prevApp != null)
                     prevApp.Close();
             }
             catch (KfException ex)
