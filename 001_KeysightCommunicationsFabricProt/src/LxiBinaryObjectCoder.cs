@@ -606,11 +606,11 @@ namespace Keysight.CommunicationsFabric.Protocol
 			bool isArray = false;
 			int numArrayElements = 1;
 
-			byte lmxiType = ReadLxiHeader();
-			if (lmxiType == LXI_USERDATA_CUSTOM_ARRAY)
+			byte lxiType = ReadLxiHeader();
+			if (lxiType == LXI_USERDATA_CUSTOM_ARRAY)
 			{
 				isArray = true;
-				lmxiType = (byte)ReadInt8();
+				lxiType = (byte)ReadInt8();
 				numArrayElements = ReadLengthField(lxiLength - 1);
 				if (numArrayElements == 0)
 				{
@@ -618,11 +618,11 @@ namespace Keysight.CommunicationsFabric.Protocol
 				}
 				else
 				{
-					lmxiType = ReadLxiHeader();
+					lxiType = ReadLxiHeader();
 				}
 			}
 
-			switch (lmxiType)
+			switch (lxiType)
 			{
 				case LXI_USERDATA_CUSTOM_TIMESTAMP_TAI:
 				case LXI_USERDATA_CUSTOM_TIMESTAMP_UTC:
