@@ -310,13 +310,13 @@ namespace Keysight.CommunicationsFabric.Protocol
 			return InputRead();
 		}
 
-		private ushort Readushort()
+		private ushort ReadUInt16()
 		{
 			InputRead(buf2, 0, 2);
 			return (ushort)((buf2[0] << 8) | buf2[1]);
 		}
 
-		private uint Readuint()
+		private uint ReadUInt32()
 		{
 			InputRead(buf4);
 			return (((uint)(buf4[0])) << 24) | ((uint)(buf4[1]) << 16) | ((uint)buf4[2] << 8) | buf4[3];
@@ -453,7 +453,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             secH16 = sign ^ secH16;
             int sec32 = sign ^ ReadInt32();
             int intraSec = sign ^ ReadInt32();
-            ushort fixed1 = Readushort();
+            ushort fixed1 = ReadUInt16();
             long endTicks;
             if (secH16 > 200)
             {
@@ -499,10 +499,10 @@ namespace Keysight.CommunicationsFabric.Protocol
 					length = ReadUInt8();
 					break;
 				case 2:
-					length = (int)Readushort();
+					length = (int)ReadUInt16();
 					break;
 				case 4:
-					uint length32 = Readuint();
+					uint length32 = ReadUInt32();
 					if (length32 > int.MaxValue)
 					{
 						throw new System.InvalidOperationException(string.Format(CultureInfo.InvariantCulture,"Comm Fabric Internal Error: Object length too long: {0}", length32));
@@ -803,7 +803,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 						numArrayElements = lxiLength / 2;  // for bytes, array length = length of object, less 2 has no overhead
 						if (numArrayElements == 1 && !isArray)
 						{
-							newItem = Readushort();
+							newItem = ReadUInt16();
 						}
 						else
 						{
@@ -819,7 +819,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 						numArrayElements = lxiLength / 4;  // for bytes, array length = length of object, less 2 has no overhead
 						if (numArrayElements == 1 && !isArray)
 						{
-							newItem = Readuint();
+							newItem = ReadUInt32();
 						}
 						else
 						{
