@@ -223,7 +223,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 						l = (l << 8) | ((long)(readBuffer[5]));
 						l = (l << 8) | ((long)(readBuffer[6]));
 						l = (l << 8) | ((long)(readBuffer[7]));
-						if (l > 2147483647)
+						if (l > int.MaxValue)
 						{
 							throw new System.InvalidOperationException(string.Format(CultureInfo.InvariantCulture,"Comm Fabric Internal Error: Object length too long: {0}", l));
 						}
