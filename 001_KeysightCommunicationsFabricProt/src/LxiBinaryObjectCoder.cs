@@ -27,7 +27,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         internal const byte LXI_USERDATA_CUSTOM_RESERVED3 = 14;
         internal const byte LXI_USERDATA_CUSTOM_RESERVED4 = 15;
 
-        internal const byte LXI_USERDATA_ASCII = unchecked((byte)255);
+        internal const byte LXI_USERDATA_ASCII = 255;
 		internal const byte LXI_USERDATA_INT8 = 254;
 		internal const byte LXI_USERDATA_UINT8 = 253;
 		internal const byte LXI_USERDATA_INT16 = 252;
@@ -71,7 +71,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		public LxiBinaryObjectCoder()
 		{
 			dataArrayBigEndian = false;
-			stringHeader[0] = 0; stringHeader[2] = (byte)LXI_USERDATA_ASCII;
+			stringHeader[0] = 0; stringHeader[2] = LXI_USERDATA_ASCII;
 
             _createObjectStack.Add((string k, Type t, int s) =>
                 {
@@ -499,7 +499,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 					length = ReadUInt8();
 					break;
 				case 2:
-					length = (int)ReadUInt16();
+					length = ReadUInt16();
 					break;
 				case 4:
 					uint length32 = ReadUInt32();
