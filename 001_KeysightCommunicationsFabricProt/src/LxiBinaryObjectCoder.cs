@@ -1277,7 +1277,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         private String ConvertDateTime2String(DateTime dt)
         {
-            return (((1.0 * (dt.ToUniversalTime().Ticks - this.dtOffset)) / 10000000).ToString(CultureInfo.InvariantCulture));
+            return (((1.0 * (dt.ToUniversalTime().Ticks - this.dtOffset)) / TimeSpan.TicksPerSecond).ToString(CultureInfo.InvariantCulture));
         }
 
         private bool EncodeScalarType(Object obj)
