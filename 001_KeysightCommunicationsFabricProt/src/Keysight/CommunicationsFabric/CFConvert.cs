@@ -153,7 +153,7 @@ namespace Keysight.CommunicationsFabric
             {
                 // A TimeSpan becomes total seconds; 10,000,000 ticks make one second, so 1.5 s
                 // gives 1.5.
-                return Convert.ToSingle(((TimeSpan)value).Ticks)/10000000f;
+                return Convert.ToSingle(((TimeSpan)value).Ticks)/TimeSpan.TicksPerSecond;
             }
             // In non-throwing mode only non-empty strings take this invariant-culture parse path.
             // Other types fall through to Convert, with any failure mapped to the default.
@@ -236,7 +236,7 @@ namespace Keysight.CommunicationsFabric
             }
             if (value is TimeSpan)
             {
-                return Convert.ToDouble(((TimeSpan)value).Ticks)/10000000.0;
+                return Convert.ToDouble(((TimeSpan)value).Ticks)/TimeSpan.TicksPerSecond;
             }
             if(!throws)
             {
@@ -422,7 +422,7 @@ namespace Keysight.CommunicationsFabric
 
             if (value is TimeSpan)
             {
-                return Convert.ToInt64(((TimeSpan)value).Ticks / 10000000);
+                return Convert.ToInt64(((TimeSpan)value).Ticks / TimeSpan.TicksPerSecond);
             }
             if (!throws)
             {
