@@ -86,7 +86,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 return;
             fixed (int* p = &data[offset])
             {
-                CopyFromStream(input, (void*)p, 4, count, swap);
+                CopyFromStream(input, p, 4, count, swap);
             }
         }
         internal unsafe static void CopyFromStream(LxiByteStream input, uint[] data, int offset, int count, bool swap)
@@ -95,7 +95,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 return;
             fixed (uint* p = &data[offset])
             {
-                CopyFromStream(input, (void*)p, 4, count, swap);
+                CopyFromStream(input, p, 4, count, swap);
             }
         }
         internal unsafe static void CopyFromStream(LxiByteStream input, long[] data, int offset, int count, bool swap)
