@@ -49,8 +49,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			{
 				++ps.Pos;
 			}
-			object value = GetObject(ps);
-			return value;
+			return GetObject(ps);
 		}
 
 		/// <summary>
