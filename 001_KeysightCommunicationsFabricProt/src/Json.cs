@@ -299,7 +299,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 										break;
 
 									case 'u':
-										string temp = ps.Str.Substring(ps.Pos, ps.Pos + 4 - (ps.Pos));
+										string temp = ps.Str.Substring(ps.Pos, 4);
 										ps.Pos += 4;
 										sb.Append((char)Convert.ToInt32(temp, 16));
 										break;
@@ -321,7 +321,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
 					case 'T':
 					case 't':
-						if (ps.Str.Substring(ps.Pos - 1, ps.Pos + 3 - (ps.Pos - 1)).ToLower(CultureInfo.InvariantCulture).Equals("true"))
+						if (ps.Str.Substring(ps.Pos - 1, 4).ToLower(CultureInfo.InvariantCulture).Equals("true"))
 						{
 							ti.Token = 'b';
 							ti.Val = true;
@@ -335,7 +335,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
 					case 'F':
 					case 'f':
-						if (ps.Str.Substring(ps.Pos - 1, ps.Pos + 4 - (ps.Pos - 1)).ToLower(CultureInfo.InvariantCulture).Equals("false"))
+						if (ps.Str.Substring(ps.Pos - 1, 5).ToLower(CultureInfo.InvariantCulture).Equals("false"))
 						{
 							ti.Token = 'b';
 							ti.Val = false;
@@ -378,7 +378,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
 					case 'N':
 					case 'n':
-						if (ps.Str.Substring(ps.Pos - 1, ps.Pos + 3 - (ps.Pos - 1)).ToLower(CultureInfo.InvariantCulture).Equals("null"))
+						if (ps.Str.Substring(ps.Pos - 1, 4).ToLower(CultureInfo.InvariantCulture).Equals("null"))
 						{
 							ti.Token = 'n';
 							ti.Val = null;
