@@ -37,8 +37,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                     {
                         if(Monitor.Wait(queue, timeout))
                             continue;
-                        retVal = default(T);
-                        return retVal;
+                        return default(T);
                     }
                     else
                         Monitor.Wait(queue);
