@@ -595,7 +595,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		}
 
         public object Get(string key) {
-			return Get(key, (object) null);
+			return Get(key, null);
 		}
 
 		/// <summary>
@@ -633,7 +633,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		/// <returns>value associated with key, or null</returns>
         public ArgMap GetArgMap(string key)
 		{
-			return GetArgMap(key, (ArgMap)null);
+			return GetArgMap(key, null);
 		}
 
 		/// <summary>
@@ -661,7 +661,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		/// <returns>value associated with key, or null if no value found</returns>
         public ArgList GetArgList(string key)
 		{
-			return GetArgList(key, (ArgList)null);
+			return GetArgList(key, null);
 		}
 
 		/// <summary>
