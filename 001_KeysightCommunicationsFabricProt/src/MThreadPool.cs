@@ -93,7 +93,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 		/// <param name="numObj"> number of thread </param>
 		private static void TaskWorkerThread(object numObj)
 		{
-			int num = (int) numObj;
+			int threadNumber = (int) numObj;
 			Thread thisThread = Thread.CurrentThread;
 			string name = thisThread.Name;
 
@@ -115,7 +115,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 				}
 				catch (Exception e)
 				{
-					_log.Error(string.Format(CultureInfo.InvariantCulture, "Exception in worker #{0}, name={1}: ", num, name), e);
+					_log.Error(string.Format(CultureInfo.InvariantCulture, "Exception in worker #{0}, name={1}: ", threadNumber, name), e);
 				}
 
 				name = thisThread.Name;
