@@ -1112,8 +1112,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         private void EncodeMap(System.Collections.IDictionary aa)
         {
-            ArgMap encodableList = new ArgMap(aa);
-            EncodeArgMap(encodableList, null);
+            EncodeArgMap(new ArgMap(aa), null);
         }
 
         private void EncodeString(String s)
