@@ -46,7 +46,7 @@ namespace Keysight.MobileX.AppLibrary
             log = LogManager.GetLogger("FixedScheduler");
             // The period option is read as milliseconds and multiplied by 10000 to get 100 ns
             // ticks, so a period of 250 becomes 2500000 ticks.
-            periodTicks = 10000 * Convert.ToInt64(_opts["period"], CultureInfo.InvariantCulture);
+            periodTicks = TimeSpan.TicksPerMillisecond * Convert.ToInt64(_opts["period"], CultureInfo.InvariantCulture);
             // The handle is manual-reset and Stop sets it, so it must be cleared here or a
             // restarted loop would exit after one pass.
             loopEWH.Reset();
@@ -85,7 +85,7 @@ namespace Keysight.MobileX.AppLibrary
             int waitTime = 0;
             // Lateness is compared in milliseconds against this value, which equals the period in
             // milliseconds, so it is one period of slack.
-            int maxSkippedPeriods = (int)(periodTicks / 10000);
+            int maxSkippedPeriods = (int)(periodTicks / TimeSpan.TicksPerMillisecond);
             do {
                 // Holding the plugin lock keeps the scheduled pass from overlapping other work
                 // that takes the same lock.
@@ -105,7 +105,7 @@ namespace Keysight.MobileX.AppLibrary
                 long newTicks = CommunicationUtilities.GetRelativeTimeTicks();
                 // Remaining milliseconds until the next deadline; e.g. period 100 ms and a pass
                 // ending 30 ms after nextTicks gives 70.
-                waitTime = (int)((periodTicks - (newTicks - nextTicks)) / 10000);
+                waitTime = (int)((periodTicks - (newTicks - nextTicks)) / TimeSpan.TicksPerMillisecond);
                 if (waitTime > 0)
                 {
                     nextTicks += periodTicks;
