@@ -85,7 +85,7 @@ namespace Keysight.MobileX.AppLibrary
             int waitTime = 0;
             // Lateness is compared in milliseconds against this value, which equals the period in
             // milliseconds, so it is one period of slack.
-            int maxSkippedPeriods = (int)(periodTicks / TimeSpan.TicksPerMillisecond);
+            int maxLateMilli = (int)(periodTicks / TimeSpan.TicksPerMillisecond);
             do {
                 // Holding the plugin lock keeps the scheduled pass from overlapping other work
                 // that takes the same lock.
@@ -109,7 +109,7 @@ namespace Keysight.MobileX.AppLibrary
                 if (waitTime > 0)
                 {
                     nextTicks += periodTicks;
-                } else if (waitTime < -maxSkippedPeriods)
+                } else if (waitTime < -maxLateMilli)
                 {
                     // More than one period behind: the missed deadlines are dropped and the
                     // schedule restarts from now.
