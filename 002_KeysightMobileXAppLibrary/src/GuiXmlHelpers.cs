@@ -125,14 +125,14 @@ namespace Keysight.MobileX.AppLibrary
                         {
 							rezBytes = CommunicationUtilities.ReadAllBytes(stream);
                         }
-                        using (var memory2 = new MemoryStream(rezBytes))
+                        using (var rezStream = new MemoryStream(rezBytes))
                         {
                             // Image formats are stored as is, since compressing them gains little;
                             // other files are deflated.
                             ZipStorer.Compression method = ".png.jpg.jpeg.gif.bmp".Contains(fileSuffix)
                                 ? ZipStorer.Compression.Store
                                 : ZipStorer.Compression.Deflate;
-                            zs.AddStream(method, fileName, memory2, DateTime.Now);
+                            zs.AddStream(method, fileName, rezStream, DateTime.Now);
                         }
                         foundOne = true;
                     }
