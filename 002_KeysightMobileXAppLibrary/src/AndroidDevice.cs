@@ -7,7 +7,7 @@ namespace Keysight.MobileX.AppLibrary
 {
     class AndroidDevice : Device
     {
-        internal KeysightAndroid.Bluetooth.BluetoothDevice AnroidDev { get; private set; }
+        internal KeysightAndroid.Bluetooth.BluetoothDevice AndroidDev { get; private set; }
         Logger log = LogManager.GetLogger ("AndroidDevice");
 
         /// <summary>
@@ -28,22 +28,22 @@ namespace Keysight.MobileX.AppLibrary
 
         public AndroidDevice (KeysightAndroid.Bluetooth.BluetoothDevice dev)
         {
-            AnroidDev = dev;
+            AndroidDev = dev;
         }
 
         public override string Name
         {
-            get { return AnroidDev.Name; }
+            get { return AndroidDev.Name; }
         }
 
         public override string Address
         {
-            get { return AnroidDev.Address; }
+            get { return AndroidDev.Address; }
         }
 
         public override bool IsBonded
         {
-            get { return AnroidDev.BondState == KeysightAndroid.Bluetooth.Bond.Bonded; }
+            get { return AndroidDev.BondState == KeysightAndroid.Bluetooth.Bond.Bonded; }
         }
 
         /// <summary>

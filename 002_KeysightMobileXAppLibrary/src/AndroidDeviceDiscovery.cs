@@ -98,7 +98,7 @@ namespace Keysight.MobileX.AppLibrary
                     var existingAndroidDev = existingDev as AndroidDevice;
                     if (existingAndroidDev != null)
                     {
-                        if (existingAndroidDev.AnroidDev.Equals(btDev))
+                        if (existingAndroidDev.AndroidDev.Equals(btDev))
                             return;
                         existingDev.Close();
                     }
