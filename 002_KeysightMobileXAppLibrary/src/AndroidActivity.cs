@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Android.App;
 using Android.Content;
-using KeysightAndroid = Android;
 
 namespace Keysight.MobileX.AppLibrary
 {
@@ -12,9 +11,9 @@ namespace Keysight.MobileX.AppLibrary
         /// Takes the callback out under the lock and runs it outside, so a callback that starts
         /// another intent cannot deadlock; unknown request codes are ignored.
         /// </summary>
-        protected override void OnActivityResult (int requestCode, KeysightAndroid.App.Result resultCode, Intent intent)
+        protected override void OnActivityResult (int requestCode, Android.App.Result resultCode, Intent intent)
         {
-            Action<KeysightAndroid.App.Result, Intent> onResult;
+            Action<Android.App.Result, Intent> onResult;
             lock (_intentLock)
             {
                 if (_intentActions.TryGetValue (requestCode, out onResult))
@@ -28,7 +27,7 @@ namespace Keysight.MobileX.AppLibrary
             }
         }
 
-        internal void StartIntent (Intent i, Action<KeysightAndroid.App.Result, Intent> onResult)
+        internal void StartIntent (Intent i, Action<Android.App.Result, Intent> onResult)
         {
             int requestCode;
             lock (_intentLock)
@@ -45,7 +44,7 @@ namespace Keysight.MobileX.AppLibrary
         /// Starts high so generated codes stay clear of small fixed codes used elsewhere.
         /// </summary>
         int _requestCounter = 21037;
-        Dictionary<int, Action<KeysightAndroid.App.Result, Intent>> _intentActions = new Dictionary<int, Action<KeysightAndroid.App.Result, Intent>> ();
+        Dictionary<int, Action<Android.App.Result, Intent>> _intentActions = new Dictionary<int, Action<Android.App.Result, Intent>> ();
         object _intentLock = new object ();
     }
 }

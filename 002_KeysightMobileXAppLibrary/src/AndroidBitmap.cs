@@ -1,13 +1,12 @@
 using System.IO;
-using KeysightAndroid = Android;
 
 namespace Keysight.MobileX.AppLibrary
 {
     public class AndroidBitmap : IBitmap
     {
-        KeysightAndroid.Graphics.Bitmap _image;
+        Android.Graphics.Bitmap _image;
 
-        KeysightAndroid.Graphics.Bitmap Image
+        Android.Graphics.Bitmap Image
         {
             set { _image = value; }
         }
@@ -20,7 +19,7 @@ namespace Keysight.MobileX.AppLibrary
             OS.Instance.TimeLog.Stamp ("Android Bitmap Begin");
             using (var ms = new MemoryStream (data))
             {
-                Image = KeysightAndroid.Graphics.BitmapFactory.DecodeStream (ms);
+                Image = Android.Graphics.BitmapFactory.DecodeStream (ms);
             }
             OS.Instance.TimeLog.Stamp ("Android Bitmap Begin");
         }

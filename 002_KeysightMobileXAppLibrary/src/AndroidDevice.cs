@@ -1,13 +1,12 @@
 using System.Collections.Concurrent;
 using System.Text;
 using Keysight.CommunicationsFabric.Protocol;
-using KeysightAndroid = Android;
 
 namespace Keysight.MobileX.AppLibrary
 {
     class AndroidDevice : Device
     {
-        internal KeysightAndroid.Bluetooth.BluetoothDevice AndroidDev { get; private set; }
+        internal Android.Bluetooth.BluetoothDevice AndroidDev { get; private set; }
         Logger log = LogManager.GetLogger ("AndroidDevice");
 
         /// <summary>
@@ -15,7 +14,7 @@ namespace Keysight.MobileX.AppLibrary
         /// </summary>
         readonly Java.Util.UUID MY_UUID = Java.Util.UUID.FromString ("00001101-0000-1000-8000-00805f9b34fb");
 
-        KeysightAndroid.Bluetooth.BluetoothSocket _socket;
+        Android.Bluetooth.BluetoothSocket _socket;
         bool _isClosed;
 
         readonly object _ioLock = new object ();
@@ -26,7 +25,7 @@ namespace Keysight.MobileX.AppLibrary
         readonly BlockingCollection<string> _readQueue = new BlockingCollection<string> ();
         readonly StringBuilder _rawBuffer = new StringBuilder ();
 
-        public AndroidDevice (KeysightAndroid.Bluetooth.BluetoothDevice dev)
+        public AndroidDevice (Android.Bluetooth.BluetoothDevice dev)
         {
             AndroidDev = dev;
         }
@@ -43,7 +42,7 @@ namespace Keysight.MobileX.AppLibrary
 
         public override bool IsBonded
         {
-            get { return AndroidDev.BondState == KeysightAndroid.Bluetooth.Bond.Bonded; }
+            get { return AndroidDev.BondState == Android.Bluetooth.Bond.Bonded; }
         }
 
         /// <summary>

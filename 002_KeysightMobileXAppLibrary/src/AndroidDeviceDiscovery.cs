@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Concurrent;
-using KeysightAndroid = Android;
 
 namespace Keysight.MobileX.AppLibrary
 {
     public class AndroidDeviceDiscovery : DeviceDiscovery
     {
-        public KeysightAndroid.App.Activity MainActivity { set { _mainActivity = value; } }
-        KeysightAndroid.App.Activity _mainActivity;
+        public Android.App.Activity MainActivity { set { _mainActivity = value; } }
+        Android.App.Activity _mainActivity;
 
         int isClosedIL = 1;
         readonly object Lock = new object ();
-        readonly ConcurrentDictionary<string, KeysightAndroid.Bluetooth.BluetoothDevice> _btDevices = new ConcurrentDictionary<string, KeysightAndroid.Bluetooth.BluetoothDevice> ();
+        readonly ConcurrentDictionary<string, Android.Bluetooth.BluetoothDevice> _btDevices = new ConcurrentDictionary<string, Android.Bluetooth.BluetoothDevice> ();
 
         internal AndroidDeviceDiscovery ()
         {
@@ -56,11 +55,11 @@ namespace Keysight.MobileX.AppLibrary
                 if (isClosedIL == 1)
                 {
                     isClosedIL = 0;
-                    _mainActivity.RegisterReceiver (receiveBtEvents, new KeysightAndroid.Content.IntentFilter (KeysightAndroid.Bluetooth.BluetoothDevice.ActionFound));
-                    _mainActivity.RegisterReceiver (receiveBtEvents, new KeysightAndroid.Content.IntentFilter (KeysightAndroid.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
+                    _mainActivity.RegisterReceiver (receiveBtEvents, new Android.Content.IntentFilter (Android.Bluetooth.BluetoothDevice.ActionFound));
+                    _mainActivity.RegisterReceiver (receiveBtEvents, new Android.Content.IntentFilter (Android.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
                 }
             }
-            if (!KeysightAndroid.Bluetooth.BluetoothAdapter.DefaultAdapter.StartDiscovery ())
+            if (!Android.Bluetooth.BluetoothAdapter.DefaultAdapter.StartDiscovery ())
             {
                 ScanComplete ();
             }
@@ -70,7 +69,7 @@ namespace Keysight.MobileX.AppLibrary
         /// Only devices whose name contains "Agilent" or "Keysight" are reported; unnamed devices
         /// are dropped after one retry.
         /// </summary>
-        internal void FireNewDevice (KeysightAndroid.Bluetooth.BluetoothDevice btDev)
+        internal void FireNewDevice (Android.Bluetooth.BluetoothDevice btDev)
         {
             if (btDev == null)
             {
@@ -109,7 +108,7 @@ namespace Keysight.MobileX.AppLibrary
         }
 
         // This is for discovery of Bluetooth stuff
-        class MyDiscoveryReceiver : KeysightAndroid.Content.BroadcastReceiver
+        class MyDiscoveryReceiver : Android.Content.BroadcastReceiver
         {
             AndroidDeviceDiscovery parent;
 
@@ -118,7 +117,7 @@ namespace Keysight.MobileX.AppLibrary
                 parent = from;
             }
 
-            public override void OnReceive (KeysightAndroid.Content.Context context, KeysightAndroid.Content.Intent intent)
+            public override void OnReceive (Android.Content.Context context, Android.Content.Intent intent)
             {
                 // Broadcasts are ignored while isClosedIL is 1, which is its starting value.
                 if (parent.isClosedIL == 1 || intent == null)
@@ -132,16 +131,16 @@ namespace Keysight.MobileX.AppLibrary
                 }
                 switch (action)
                 {
-                    case KeysightAndroid.Bluetooth.BluetoothDevice.ActionFound:
+                    case Android.Bluetooth.BluetoothDevice.ActionFound:
                         {
                             // Discovery has found a device. Get the BluetoothDevice
                             // object and its info from the Intent.
-                            KeysightAndroid.Bluetooth.BluetoothDevice device = (KeysightAndroid.Bluetooth.BluetoothDevice)intent
-                                .GetParcelableExtra (KeysightAndroid.Bluetooth.BluetoothDevice.ExtraDevice);
+                            Android.Bluetooth.BluetoothDevice device = (Android.Bluetooth.BluetoothDevice)intent
+                                .GetParcelableExtra (Android.Bluetooth.BluetoothDevice.ExtraDevice);
                             parent.FireNewDevice (device);
                             break;
                         }
-                    case KeysightAndroid.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished:
+                    case Android.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished:
                         {
                             parent.ScanComplete ();
                             break;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Data.Common;
 using Java.Lang;
-using KeysightAndroid = Android;
 using Android.App;
 using Android.Content;
 using Keysight.CommunicationsFabric.Protocol;
@@ -32,7 +31,7 @@ namespace Keysight.MobileX.AppLibrary
         {
             DeviceDiscovery = new AndroidDeviceDiscovery();
             ApplicationDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            UserDirectory = KeysightAndroid.OS.Environment.ExternalStorageDirectory.Path;
+            UserDirectory = Android.OS.Environment.ExternalStorageDirectory.Path;
 		}
 
 		/// <summary>
@@ -41,7 +40,7 @@ namespace Keysight.MobileX.AppLibrary
 		/// </summary>
 		internal override ArgMap ReadOldSettings()
 		{
-			var oldVals = KeysightAndroid.Preferences.PreferenceManager.GetDefaultSharedPreferences(_activity).All;
+			var oldVals = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(_activity).All;
 			var ret = new ArgMap();
 			foreach(var kvp in oldVals)
 			{
@@ -65,7 +64,7 @@ namespace Keysight.MobileX.AppLibrary
 			// the service centre, null for the default. A text longer than one SMS goes in parts,
 			// which the receiving phone joins. Null sent and delivery intents mean no delivery
 			// status is reported.
-			var sms = KeysightAndroid.Telephony.SmsManager.Default;
+			var sms = Android.Telephony.SmsManager.Default;
 			sms.SendMultipartTextMessage(destination, null, sms.DivideMessage(message), null, null);
 		}
 
@@ -75,7 +74,7 @@ namespace Keysight.MobileX.AppLibrary
 		/// </summary>
 		public override void EnableBluetooth (Action<bool> onEnableComplete)
 		{
-			var adapter = KeysightAndroid.Bluetooth.BluetoothAdapter.DefaultAdapter;
+			var adapter = Android.Bluetooth.BluetoothAdapter.DefaultAdapter;
 			if (adapter == null)
 			{
 				// no adapter present
@@ -95,7 +94,7 @@ namespace Keysight.MobileX.AppLibrary
 				return;
 			}
 			// it's present, but not enabled. Ask user to enable it.
-			Intent turnOnIntent = new Intent(KeysightAndroid.Bluetooth.BluetoothAdapter.ActionRequestEnable);
+			Intent turnOnIntent = new Intent(Android.Bluetooth.BluetoothAdapter.ActionRequestEnable);
 			MainActivity.StartIntent(turnOnIntent, (result, intent1) => {
 						if (onEnableComplete != null)
 						{
