@@ -512,19 +512,19 @@ namespace Keysight.MobileX.AppLibrary
                         // SI prefix
                         if (i != subStrTrim.Length)
                         {
-                            string dummy = null;
+                            string spoken = null;
                             // Only the first character after the number is tried as a prefix, and
                             // not when the rest is a known unit such as "Pa"; without a prefix the
                             // whole rest is read as a unit.
                             if (!_unitToSpeech.ContainsKey(subStrTrim.Substring(i)))
-                                _unitPrefixToSpeech.TryGetValue(subStrTrim.Substring(i, 1), out dummy);
-                            if (dummy != null)
+                                _unitPrefixToSpeech.TryGetValue(subStrTrim.Substring(i, 1), out spoken);
+                            if (spoken != null)
                             {
                                 if (workingString.Length > 0)
                                 {
                                     workingString.Append(" ");
                                 }
-                                workingString.Append(dummy);
+                                workingString.Append(spoken);
                                 i = i + 1;
                             }
                             // units
@@ -535,9 +535,9 @@ namespace Keysight.MobileX.AppLibrary
                                     workingString.Append(" ");
                                 }
                                 string t = subStrTrim.Substring(i).Trim();
-                                _unitToSpeech.TryGetValue(t, out dummy);
+                                _unitToSpeech.TryGetValue(t, out spoken);
                                 // Unknown units are spoken as written.
-                                workingString.Append(dummy ?? t);
+                                workingString.Append(spoken ?? t);
                             }
                         }
                     }
