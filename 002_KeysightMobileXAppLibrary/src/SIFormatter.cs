@@ -35,8 +35,7 @@ namespace Keysight.MobileX.AppLibrary
 
         public SIFormatter()
         {
-            char[] arr = Enumerable.Repeat(' ', 256).ToArray();
-            SPACES = new string(arr);
+            SPACES = new string(Enumerable.Repeat(' ', 256).ToArray());
         }
 
         /// <summary>
