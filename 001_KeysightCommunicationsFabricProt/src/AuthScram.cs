@@ -229,10 +229,10 @@ namespace Keysight.CommunicationsFabric.Protocol
             hmac.Key = saltedPassword;
             // ClientKey = HMAC(saltedPassword, "Client Key")
             byte[] clientKey = hmac.ComputeHash(utf8Encoding.GetBytes("Client Key"));
-            byte[] serverKey;
+            byte[] storedKey;
             lock (sha)
             {
-                serverKey = sha.ComputeHash(clientKey);
+                storedKey = sha.ComputeHash(clientKey);
             }
 
             string noProof = r;
@@ -249,14 +249,14 @@ namespace Keysight.CommunicationsFabric.Protocol
             if (debug)
                 Console.WriteLine("authMsg=" + authMsg);
 
-            hmac.Key = serverKey;
+            hmac.Key = storedKey;
             byte[] authMsgBytes = utf8Encoding.GetBytes(authMsg);
             byte[] clientSignature = hmac.ComputeHash(authMsgBytes);
             clientProof = XorArray(clientKey, clientSignature);
 
             hmac.Key = saltedPassword;
-            byte[] tKey = hmac.ComputeHash(utf8Encoding.GetBytes("Server Key"));
-            hmac.Key = tKey;
+            byte[] serverKey = hmac.ComputeHash(utf8Encoding.GetBytes("Server Key"));
+            hmac.Key = serverKey;
             serverSignature = hmac.ComputeHash(authMsgBytes);
         }
 
