@@ -235,17 +235,16 @@ namespace Keysight.CommunicationsFabric.Protocol
                 storedKey = sha.ComputeHash(clientKey);
             }
 
-            string noProof = r;
             // The auth message puts the user, the client nonce rc1 and the combined nonce r, the
             // base64 salt, the iteration count formatted with invariant culture so every locale
             // yields the same digits, and the fixed channel-binding part "c=biws" in a set order.
             // Changing the order or the format on only one side breaks every sign-in.
             string authMsg = "n=" + user + 
                 ",r=" + rc1 + 
-                ",r=" + noProof + 
+                ",r=" + r + 
                 ",s=" + Convert.ToBase64String(salt) + 
                 ",i=" + Convert.ToString(i, System.Globalization.CultureInfo.InvariantCulture) + 
-                ",c=biws,r=" + noProof;
+                ",c=biws,r=" + r;
             if (debug)
                 Console.WriteLine("authMsg=" + authMsg);
 
