@@ -311,11 +311,11 @@ namespace Keysight.CommunicationsFabric.Protocol
                         firstClientMessage = msg;
                         String user = _ioParameters.GetString("user");
 
-                        String salt = CreateSaltString();
+                        String nonce = CreateSaltString();
 
                         msg.Put("authType", "s");
                         msg.Put("n", user);
-                        msg.Put("r", salt);
+                        msg.Put("r", nonce);
                         curAuthState = AuthState.firstClient;
                     }
                     break;
@@ -327,7 +327,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         String rc1 = firstClientMessage.GetString("r");
                         String rs1 = firstServerMessage.GetString("r");
                         String salt = firstServerMessage.GetString("s");
-                        int k = firstServerMessage.GetInt("i");
+                        int iterationCount = firstServerMessage.GetInt("i");
 
                         // An already-salted password is preferred. Otherwise one is derived from
                         // "pw" without pre-hashing, using the server's salt and count, and cached
@@ -341,7 +341,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                             {
                                 try
                                 {
-                                    saltedPassword = this.HashPassword(pw, salt, k, false);
+                                    saltedPassword = this.HashPassword(pw, salt, iterationCount, false);
                                     _ioParameters.Put("saltedPw", saltedPassword);
                                 }
                                 catch
@@ -360,7 +360,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                         }
                         try
                         {
-                            _scramRes = this.ComputeScram(rc1, user, salt, saltedPassword, k, rs1);
+                            _scramRes = this.ComputeScram(rc1, user, salt, saltedPassword, iterationCount, rs1);
                         }
                         catch(Exception e)
                         {
