@@ -107,8 +107,8 @@ namespace Keysight.CommunicationsFabric.Protocol
         // returns the computed hash bytes base64 encoded.
         internal String HashPassword(String password, String salt, int count, bool doPreHash = true)
         {
-            byte[] salt2 = Convert.FromBase64String(salt);
-            return Convert.ToBase64String(HashPassword(password, salt2, count, doPreHash));
+            byte[] saltBytes = Convert.FromBase64String(salt);
+            return Convert.ToBase64String(HashPassword(password, saltBytes, count, doPreHash));
         }
 
         // Bases on the PBKDF2 (see RFC 2898) iterated SHA-1 hash algorithm, but
@@ -207,10 +207,10 @@ namespace Keysight.CommunicationsFabric.Protocol
 
         internal ArgMap ComputeScram(string rc1, string user, string salt, string saltedPassword, int i, string r)
         {
-            byte[] saltedBytes = Convert.FromBase64String(salt);
+            byte[] saltBytes = Convert.FromBase64String(salt);
             byte[] saltedPasswordBytes = Convert.FromBase64String(saltedPassword);
             byte[] clientProof, serverSignature;
-            ComputeScram(rc1, user, saltedBytes, saltedPasswordBytes, i, r, out clientProof, out serverSignature);
+            ComputeScram(rc1, user, saltBytes, saltedPasswordBytes, i, r, out clientProof, out serverSignature);
             ArgMap resMap = new ArgMap();
             resMap["clientProof"] = Convert.ToBase64String(clientProof);
             resMap["serverSig"] = Convert.ToBase64String(serverSignature);
