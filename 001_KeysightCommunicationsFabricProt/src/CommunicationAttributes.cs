@@ -7,7 +7,7 @@ namespace Keysight.CommunicationsFabric.Protocol
         /// other.
         /// </summary>
         static readonly byte[] LXI_MAGIC = {
-                     (byte)0x4c, (byte)0x58, (byte)0x49, (byte)0x0a
+                     0x4c, 0x58, 0x49, 0x0a
                     };
         /// <summary>
         /// This returns the shared array itself, so a caller that writes into it changes the marker
