@@ -52,7 +52,7 @@ namespace Keysight.CommunicationsFabric.Protocol
                 throw new ArgumentNullException(nameof(dest));
             if (dest.StartsWith("//", StringComparison.Ordinal))
                 return dest.Substring(2).Split('/');
-            return ("" + dest).Split('/');
+            return dest.Split('/');
         }
 
         /// <summary>
