@@ -39,7 +39,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 			if (isScram && isClient)
 			{
 				authScram = new AuthScram();
-				((ICommAuth)authScram).Init(isClient, ioParameters);
+				authScram.Init(isClient, ioParameters);
 			}
 
 			authorizing = true;
@@ -123,7 +123,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 				if (isScram)
 				{
 					authScram = new AuthScram();
-					((ICommAuth)authScram).Init(isClient, _ioParameters);
+					authScram.Init(isClient, _ioParameters);
 				}
 
 				haveServerScram = true;
@@ -155,10 +155,10 @@ namespace Keysight.CommunicationsFabric.Protocol
 						return;
 					}
 
-					((ICommAuth)authScram).OnMessageReceive(value);
+					authScram.OnMessageReceive(value);
 				}
 
-				send = ((ICommAuth)authScram).GetMessageTransmit();
+				send = authScram.GetMessageTransmit();
 				if (send != null)
 				{
 					ArgMap message = new ArgMap
@@ -168,9 +168,9 @@ namespace Keysight.CommunicationsFabric.Protocol
 					_io.SendMessage(message);
 				}
 
-				if (((ICommAuth)authScram).IsComplete)
+				if (authScram.IsComplete)
 				{
-					if (((ICommAuth)authScram).IsSuccess)
+					if (authScram.IsSuccess)
 					{
 						authorizing = false;
 						connected = true;
