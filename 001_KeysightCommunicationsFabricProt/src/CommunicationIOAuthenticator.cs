@@ -106,12 +106,12 @@ namespace Keysight.CommunicationsFabric.Protocol
 			if (!isClient && !haveServerScram)
 			{
 				string authType = receive.GetString("Value|authType", "n");
-				string sa = _ioParameters.GetString("allowedAuthType", "ns");
-				if (authType.Length != 1 || authType == "@" || sa.IndexOf(authType, StringComparison.Ordinal) < 0)
+				string allowedAuthTypes = _ioParameters.GetString("allowedAuthType", "ns");
+				if (authType.Length != 1 || authType == "@" || allowedAuthTypes.IndexOf(authType, StringComparison.Ordinal) < 0)
 				{
 					ArgMap connInfo = receive.GetArgMap("connectionInfo");
 					bool isLocal = (connInfo != null) ? connInfo.GetBool("isLocal", false) : false;
-					if (!(sa.IndexOf("@", StringComparison.OrdinalIgnoreCase) >= 0 && isLocal))
+					if (!(allowedAuthTypes.IndexOf("@", StringComparison.OrdinalIgnoreCase) >= 0 && isLocal))
 					{
 						connected = true;
 						Close(DisconnectError.AuthenticationFailed, "Authentication failed, disallowed authentication type");
