@@ -75,23 +75,23 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
 
         log = LogManager.GetLogger("CommunicationManager");
 
-        ArgMap obsolete = CommEnvironment.GetEnvironment();
-        if (!obsolete.ContainsKey("appName") || !obsolete.ContainsKey("appRev")) {
+        ArgMap environment = CommEnvironment.GetEnvironment();
+        if (!environment.ContainsKey("appName") || !environment.ContainsKey("appRev")) {
             Assembly entryAssembly = Assembly.GetEntryAssembly();
-            if (!obsolete.ContainsKey("appName")) {
+            if (!environment.ContainsKey("appName")) {
                 // If there is no entry assembly, for example when hosted in an unmanaged process,
                 // this falls back to a fixed name.
                 String s = (entryAssembly != null ? entryAssembly.ManifestModule.Name : null) ?? "c#prog";
                 CommEnvironment.SetEnvironment("appName", s);
             }
-            if (!obsolete.ContainsKey("appRev")) {
+            if (!environment.ContainsKey("appRev")) {
                 String s = (entryAssembly != null ? entryAssembly.GetName().Version.ToString(3) : null) ?? "???";
                 CommEnvironment.SetEnvironment("appRev", s);
             }
         }
-        if (!obsolete.ContainsKey("device"))
+        if (!environment.ContainsKey("device"))
             CommEnvironment.SetEnvironment("device", "unknown");
-        if (!obsolete.ContainsKey("mfr"))
+        if (!environment.ContainsKey("mfr"))
             CommEnvironment.SetEnvironment("mfr", "Keysight Technologies");
     }
     #region CreateWithFixedId
