@@ -71,7 +71,7 @@ public class CommunicationManager : ICommMgrInternal, ICommunicationManager, IDi
         localNodeId = hostId;
         RemoteNodeId = null;
         localHand = new LocalHandler(this);
-        localHand.Inititialize();
+        localHand.Initialize();
 
         log = LogManager.GetLogger("CommunicationManager");
 

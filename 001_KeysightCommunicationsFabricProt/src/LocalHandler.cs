@@ -89,7 +89,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 			CommDir = new CommunicationDirectory(cm, DirAgent);
 		}
 
-		internal void Inititialize() {
+		internal void Initialize() {
 			((ICommMgrInternal)cm).AddHostHandler("", cm.LocalNodeId, DeliverMessage);
 
 			((ICommMgrInternal)cm).AddHostMap(cm.LocalNodeId, "");
