@@ -42,7 +42,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 
 			internal CallInfo(string respKey, string hostId) {
 				this.TimeoutStart = CommunicationUtilities.GetRelativeTimeMilliseconds();
-				this.reponseKey = respKey;
+				this.responseKey = respKey;
 				this.hostId = hostId;
 			}
 
@@ -54,7 +54,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 
 			internal long TimeoutMilliseconds { get; set; }
 
-			internal string reponseKey { get; set; } = null;
+			internal string responseKey { get; set; } = null;
 
 			internal string hostId { get; set; } = null;
 
@@ -175,7 +175,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 		}
 
 		private void RemoveResponse(CallInfo ci) {
-			resp2CallInfo.Remove(ci.reponseKey);
+			resp2CallInfo.Remove(ci.responseKey);
 			string host = ci.hostId;
 			if (host != null) {
 				destHost2CallInfo[host].RemoveAll((info) => info == ci);
