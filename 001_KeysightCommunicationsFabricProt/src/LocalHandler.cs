@@ -102,7 +102,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 
 			cm.AddService("<debug>", new ServiceNoWaitCallback(DebugService), registrationArgs);
 
-			((ICommunicationManager)cm).AddNodeDisconnectHandler(null, HostDisconnectHandler);
+			cm.AddNodeDisconnectHandler(null, HostDisconnectHandler);
 
 			timeoutTimer = new Timer(CheckForCallbackTimeout, null, 500, 500);
 
@@ -883,7 +883,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 				((ICommMgrInternal)cm).RemoveHostMap(string.Empty);
 				((ICommMgrInternal)cm).RemoveHostMap(cm.ServiceNode);
 
-				((ICommunicationManager)cm).RemoveNodeDisconnectHandler(null, HostDisconnectHandler);
+				cm.RemoveNodeDisconnectHandler(null, HostDisconnectHandler);
 
 				// The tables are cleared under the lock the timeout timer takes, and calls still
 				// waiting get an error, as on a host disconnect, instead of waiting forever.
