@@ -417,8 +417,8 @@ namespace Keysight.CommunicationsFabric.Protocol {
 		/// connects meanwhile still starts a new query through HostConnected.
 		/// </summary>
 		public void Start() {
-			( ( ICommunicationManager ) cm ).AddNodeConnectHandler( HostConnected );
-			( ( ICommunicationManager ) cm ).AddNodeDisconnectHandler( null, HostDisconnected );
+			cm.AddNodeConnectHandler( HostConnected );
+			cm.AddNodeDisconnectHandler( null, HostDisconnected );
 			QueryRemoteVersion();
 
 			// The agent's own service is marked "dontRegister", so it is never passed up to the
