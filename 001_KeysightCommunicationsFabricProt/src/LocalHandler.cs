@@ -233,8 +233,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 				}
 				parameters.ResponseCallback(res);
 			} else if ("memUsage".Equals(opId)) {
-				ServiceParameters sp = parameters;
-				MThreadPool.QueueUserWorkItem(() => MemoryUsageService(sp));
+				MThreadPool.QueueUserWorkItem(() => MemoryUsageService(parameters));
 			} else {
 				parameters.ResponseCallback(null, "Unknown opId: " + opId);
 			}
@@ -258,8 +257,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 		}
 
 		private void TraceService(ServiceParameters sParameters) {
-			string destTopic = sParameters.Payload.GetString("destParm");
-			traceTopic = destTopic;
+			traceTopic = sParameters.Payload.GetString("destParm");
 			cm.TraceHook = traceTopic == null ? null : new HandlerDeliveryFunc(TraceCb);
 			sParameters.ResponseCallback(new ArgMap(), null);
 		}
