@@ -46,7 +46,6 @@ namespace Keysight.CommunicationsFabric.Protocol {
 			}
 
 			public void Add( string hostId, string svcName, ServiceEntry se ) {
-				ServiceEntry newOne = se;
 				rwLock.EnterWriteLock();
 				try {
 					EntriesByHost hostMap;
@@ -54,7 +53,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
 						hostMap = new EntriesByHost();
 						allServices[svcName] = hostMap;
 					}
-					hostMap[hostId] = newOne;
+					hostMap[hostId] = se;
 				}
 				finally {
 					rwLock.ExitWriteLock();
