@@ -471,8 +471,7 @@ namespace Keysight.CommunicationsFabric.Protocol
             cP.AddReference();
             cP.IncrementReadOnly();
 
-            RawMessage connMsg = RawMessage.CreateMMessage("connect", cP);
-            return connMsg;
+            return RawMessage.CreateMMessage("connect", cP);
         }
 
         #endregion
