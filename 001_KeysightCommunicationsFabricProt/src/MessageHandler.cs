@@ -446,11 +446,11 @@ namespace Keysight.CommunicationsFabric.Protocol
             // Otherwise, we send the connect message only if changes since the last
             // connect have taken place.
             ArgMap cP = new ArgMap(this.hostMeta);
-            bool has = false;
+            bool connectPending = false;
 
             lock (qLock)
             {
-                has = need2SendCon;
+                connectPending = need2SendCon;
                 need2SendCon = false;
             }
 
@@ -463,7 +463,7 @@ namespace Keysight.CommunicationsFabric.Protocol
 
             // Only send a connect if there is something to report or
             // we haven't yet sent one.
-            if (!(needConnect || has))
+            if (!(needConnect || connectPending))
                 return null;
 
             // Gives the connect payload the same reference and read-only hold that doSend gives
