@@ -126,8 +126,8 @@ namespace Keysight.CommunicationsFabric.Protocol {
             // With no sender there is no one to reply to, so the response is dropped without
             // error. The single-response slot is still used up.
             if (_message.From != null) {
-                RawMessage sp = RawMessage.CreateResponse(_message.From, response, err);
-                ((ICommMgrInternal) cm).DeliverMessage(sp);
+                RawMessage responseMessage = RawMessage.CreateResponse(_message.From, response, err);
+                ((ICommMgrInternal) cm).DeliverMessage(responseMessage);
             }
         }
     }
