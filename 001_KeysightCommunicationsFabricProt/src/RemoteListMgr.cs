@@ -299,7 +299,7 @@ namespace Keysight.CommunicationsFabric.Protocol {
         /// <param name="item">Local topic to remove</param>
         /// <param name="causedBy">Believe it or not, the name of the object who requested this particular shenanigan</param>
         private bool doRmLocalItem(string item, string causedBy) {
-            bool isNew = false;
+            bool isRemoved = false;
             if (name.Equals (causedBy)) {
                 return false;
             }
@@ -326,17 +326,17 @@ namespace Keysight.CommunicationsFabric.Protocol {
                 if (items.Count == 0) {
                     localItems.Remove(item);
                     rmRemoveItemHandler(item, removeLocalItem);
-                    isNew = true;
+                    isRemoved = true;
                     localItemsToAdd.Remove(item);  // In case it was added then removed.
                     localItemsToRm.Add (item);
                 }
             }
 
-            if (isNew && log.IsDebugEnabled) {
+            if (isRemoved && log.IsDebugEnabled) {
                 log.Trace("@@@ Pubing change to remote " + cm.LocalNodeId + " removing " + typeName + ":" + item);
             }
 
-            return isNew;
+            return isRemoved;
         }
 
         /// <summary>
@@ -350,21 +350,21 @@ namespace Keysight.CommunicationsFabric.Protocol {
         }
 
         internal bool GetLocalChangesPayload(ArgMap payload) {
-            bool isNew = false;
+            bool hasChanges = false;
             lock (this) {
                 if (localItemsToAdd.Count > 0) {
                     payload [connectAddKey] = localItemsToAdd;
-                    isNew = true;
+                    hasChanges = true;
                     localItemsToAdd = new List<string> ();
                 }
                 if (localItemsToRm.Count > 0) {
                     payload [connectRmKey] = localItemsToRm;
-                    isNew = true;
+                    hasChanges = true;
                     localItemsToRm = new List<string> ();
                 }
             }
 
-            return isNew;
+            return hasChanges;
         }
         /// <summary>
         /// For an item, check against ignore list.
