@@ -481,30 +481,30 @@ namespace Keysight.CommunicationsFabric.Protocol {
         /// <param name="errCode">error code when disconnecting</param>
         /// <param name="error">error details</param>
         void notifyMonitors(ConnectionStatus newStatus, DisconnectError errCode, string error) {  
-            EventHandler<ConnectionStatusEventArgs> oh = null;
-            EventHandler<ConnectionStatusEventArgs> ah;
+            EventHandler<ConnectionStatusEventArgs> perStatusHandlers = null;
+            EventHandler<ConnectionStatusEventArgs> allStatusHandlers;
             lock(typeof(RemoteConnection)) {
                 curStatus = newStatus;
-                ah = statusHandlers;
+                allStatusHandlers = statusHandlers;
                 switch (newStatus) {
                 case ConnectionStatus.Connected:
-                    oh = OnConnect;
+                    perStatusHandlers = OnConnect;
                     break;
                 case ConnectionStatus.Disconnected:
-                    oh = OnDisconnect;
+                    perStatusHandlers = OnDisconnect;
                     break;
                 case ConnectionStatus.Closed:
-                    oh = OnClosed;
+                    perStatusHandlers = OnClosed;
                     break;
                 }
             }
 
             ConnectionStatusEventArgs cs = new ConnectionStatusEventArgs(newStatus, errCode, error);
-            if (oh != null) {
-                oh(this, cs);
+            if (perStatusHandlers != null) {
+                perStatusHandlers(this, cs);
             }
-            if (ah != null) {
-                ah(typeof(RemoteConnection), cs);
+            if (allStatusHandlers != null) {
+                allStatusHandlers(typeof(RemoteConnection), cs);
             }
         }
 
